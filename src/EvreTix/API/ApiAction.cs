@@ -1,0 +1,35 @@
+using EvreTix.API;
+using EvreTix.Common;
+using EvreTix.Model;
+
+namespace EvreTix.PdoApi
+{
+    /// <summary>论坛整合开关，读自 Config/pdo.config</summary>
+    public class ApiAction
+    {
+        public ApiAction()
+        {
+            data = new ApiData { config = new ApiConfig("~/Config/pdo.config") };
+        }
+
+        public ApiData data { get; set; }
+    }
+
+    public class ApiData
+    {
+        public ApiConfig config { get; set; }
+    }
+}
+
+namespace EvreTix.DZNT
+{
+    public class UserBll
+    {
+        /// <summary>会员写入论坛会员表</summary>
+        public static bool AddDZUser(M_UserInfo user, bool sex)
+        {
+            return DBHelper.Exec("insert into DZ_Members (username, password, email, gender, regdate, credits) values (@p0, @p1, @p2, @p3, now(), 0)",
+                user.UserName, user.UserPwd, user.Email, sex ? 1 : 0) > 0;
+        }
+    }
+}

@@ -1,0 +1,4 @@
+public partial class API_login
+{
+    protected global::System.Web.UI.HtmlControls.HtmlGenericControl postconet;
+}
