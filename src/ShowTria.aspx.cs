@@ -36,7 +36,6 @@ public partial class API_ShowTria : System.Web.UI.Page
                     if (b > 0) { pagenum++; }
                     int topn = (cp - 1) * pagesize;
                     int startnum = cp * pagesize;
-                    if (cp > 1) { topn = (cp - 1) * pagesize + 1; startnum = cp * pagesize + 1; }
                     if (startnum > allnum) { startnum = allnum; }
                     if (topn > allnum) { topn = allnum; }
                     if (dt.Rows.Count > 0)

@@ -653,7 +653,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                     bllFun.InsertUserFriendGroup(GroupInfo);
                                     GroupInfo.UserID = idu; GroupInfo.GroupName = "默认分组"; GroupInfo.BlackGroup = 2; GroupInfo.OrderID = 1;
                                     bllFun.InsertUserFriendGroup(GroupInfo);
-                                    if (ViewState["SendID"] != null)
+                                    if (!string.IsNullOrEmpty(SendID))
                                     {
                                         int G1 = bllFun.GetFriendGroupMoByUserID(idu).ID;
                                         int G2 = bllFun.GetFriendGroupMoByUserID(suid).ID;

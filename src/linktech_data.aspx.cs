@@ -51,7 +51,7 @@ public partial class API_linktech_data : System.Web.UI.Page
                 if (modelShop != null && modelShop.id > 0)
                 {
                     modelReOrder.ParentRebate = (modelReOrder.Commision - modelReOrder.ProfileMoney) * modelShop.PageRebateRate;
-                    modelReOrder.ParentRebate = (modelReOrder.Commision - modelReOrder.ProfileMoney) * modelShop.PrantPageRebate;
+                    modelReOrder.ParentPRebate = (modelReOrder.Commision - modelReOrder.ProfileMoney) * modelShop.PrantPageRebate;
 
                     if (DataConverter.CDouble(modelShop.RebateRate) > 0 && modelGroup.GroupID == 2)
                     {
