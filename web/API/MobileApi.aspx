@@ -1,1 +1,1 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="API_MobileApi" %>
+<%@ Page Language="C#" AutoEventWireup="true" ValidateRequest="false" Inherits="API_MobileApi" %>
