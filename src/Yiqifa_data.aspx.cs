@@ -85,7 +85,7 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
                     M_UserInfo pm=buser.GetUserByUserID(pagemodel.UserID);
                     if (pm!=null&&pm.UserID>0)
                     {
-                        rebate.ParentUser = usermodel.UserID.ToString();
+                        rebate.ParentUser = pm.UserID.ToString();
                         buser.UpdateSiteRebatesBalance(pagemodel.UserID, pm.SiteRebateBalance + rebate.ParentRebate);
                     }
                     M_UserInfo mp = buser.GetUserByUserID(pagemodel.ParentUserID);

@@ -85,6 +85,7 @@ namespace EvreTix.Tests
             Assert.Equal(s.shopId.ToString(), o["Shopsite"]);
             // 1000 cents = 10; 10 * 0.5 = 5; (10 - 5) * 0.3 = 1.5; (10 - 5) * 0.1 = 0.5
             Money(o, 10, 5, 1.5, 0.5);
+            Assert.Equal(s.owner.ToString(), o["ParentUser"]);
             Assert.Equal(s.parent.ToString(), o["ParentPUser"]);
             Assert.Equal(1, o["OrderState"]);
             Assert.Equal(12.5, (double)o["MerPrice"], 6);
