@@ -106,7 +106,7 @@ namespace EvreTix.Tests
             string merchant = Site.Unique("mer"), member = Site.Unique("mem");
             int merchantPage = 900000 + new Random().Next(99999);
             int merchantId = NewMember(merchant, "merpass1", 0, merchantPage);
-            Site.Db("insert into ZL_Page (ID, UserID, UserName, CommonModelID) values (@p0, @p1, @p2, @p0)", merchantPage, merchantId, merchant);
+            Site.Db("insert into ZL_Page (ID, UserID, UserName) values (@p0, @p1, @p2)", merchantPage, merchantId, merchant);
 
             Assert.Equal("添加成功", site.Get($"/API/RegisterApi.aspx?merid={merchant}&merpass=merpass1&username={member}&pass=pw123456&mail={member}@example.com&regTime=2026-12-01"));
 
@@ -115,7 +115,7 @@ namespace EvreTix.Tests
             var content = Site.Row("select * from ZL_CommonModel where Title=@p0", member + "的黄页信息");
             Assert.Equal(user["UserID"], Site.Db("select UserID from ZL_P_Page where ID=@p0", content["ItemID"]));
             var page = Site.Row("select * from ZL_Page where UserID=@p0", user["UserID"]);
-            Assert.Equal(content["GeneralID"], page["ID"]);
+            Assert.Equal(content["GeneralID"], page["CommonModelID"]);
             Assert.Equal(merchantId, page["ParentUserID"]);
             Assert.Equal(page["ID"], user["PageId"]);
             Assert.Equal(1L, Site.Db("select count(*) from ZL_URLRewriter where SendTo like @p0", "%ID=" + content["GeneralID"]));

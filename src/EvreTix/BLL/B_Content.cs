@@ -66,9 +66,10 @@ namespace EvreTix.BLL
             return DBHelper.Get<M_Page>("select * from ZL_Page where ID=@p0", id);
         }
 
+        /// <summary>按会员 PageId 所存的黄页 ID 取黄页</summary>
         public M_Page GetSelectByGID(int gid)
         {
-            return DBHelper.Get<M_Page>("select * from ZL_Page where CommonModelID=@p0", gid);
+            return GetSelect(gid);
         }
 
         public M_Page GetSelectByUserID(int userId)

@@ -70,7 +70,7 @@ namespace EvreTix.BLL
 
         public bool AddBase(M_Uinfo info)
         {
-            return DBHelper.Insert("ZL_UserBase", info, "UserId") > 0;
+            return DBHelper.Insert("ZL_UserBase", info, "UserId", true) > 0;
         }
 
         public bool UpDateUser(M_UserInfo user)

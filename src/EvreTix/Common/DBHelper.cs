@@ -147,10 +147,10 @@ namespace EvreTix.Common
             return Props(model.GetType()).Where(p => cols.Contains(p.Name.ToLower())).ToList();
         }
 
-        /// <summary>插入模型中与表同名的字段，返回新主键（主键为 0 时由库生成）</summary>
-        public static int Insert(string table, object model, string key)
+        /// <summary>插入模型中与表同名的字段，返回新主键（keepKey 为 false 时主键由库生成）</summary>
+        public static int Insert(string table, object model, string key, bool keepKey = false)
         {
-            List<PropertyInfo> ps = TableProps(table, model).Where(p => !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase) || Convert.ToInt32(p.GetValue(model)) > 0).ToList();
+            List<PropertyInfo> ps = TableProps(table, model).Where(p => keepKey || !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
             string sql = "insert into " + table + " (" + string.Join(",", ps.Select(p => p.Name)) + ") values ("
                 + string.Join(",", ps.Select((p, i) => "@p" + i)) + ") returning " + key;
             return Convert.ToInt32(Scalar(sql, ps.Select(p => p.GetValue(model)).ToArray()));

@@ -34,7 +34,7 @@ namespace EvreTix.SiteServer
             if (DataConverter.CLng(DBHelper.Scalar("select count(*) from " + table + " where " + key + "=@p0", id)) > 0)
                 DBHelper.Update(table, model, key);
             else
-                DBHelper.Insert(table, model, key);
+                DBHelper.Insert(table, model, key, true);
         }
     }
 
