@@ -194,6 +194,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                     bool exe = false;
                     //读取配置文件
                     string isOpen = "";
+                    string ratio = "";
                     string doff = "";
                     string unit = "";
                     string distance = "";
@@ -207,7 +208,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                         if (isOpen == "open")
                         {
                             exe = true;
-                            string ratio = GetSingleNodefordb(ruleCfg, "ratio");
+                            ratio = GetSingleNodefordb(ruleCfg, "ratio");
                             doff = GetSingleNodefordb(ruleCfg, "doff");
                             unit = GetSingleNodefordb(ruleCfg, "unit");
                             distance = GetSingleNodefordb(ruleCfg, "distance");
@@ -223,7 +224,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                         if (isOpen == "open")
                         {
                             exe = true;
-                            string ratio = this.GetSingleNode("ratio");
+                            ratio = this.GetSingleNode("ratio");
                             doff = this.GetSingleNode("doff");
                             unit = this.GetSingleNode("unit");
                             distance = this.GetSingleNode("distance");
@@ -303,7 +304,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                                 DataRow[] rows = dt.Select("PayTime<'" + DateTime.Now.ToString() + "' and PayTime>'" + tempTime.ToString() + "'");
                                 if (rows.Length < int.Parse(degree))
                                 {
-                                    double ratios = DataConverter.CDouble(this.GetSingleNodefordb(ruleCfg, "ratio")) / 100;
+                                    double ratios = DataConverter.CDouble(ratio) / 100;
 
                                     double hiddenPay = DataConverter.CDouble(b_GM_Pay.isHidden(GMID, areaID));
                                     double success = DataConverter.CDouble(b_GM_Pay.success(GMID, areaID));

@@ -80,7 +80,7 @@ public partial class API_RegisterApi : System.Web.UI.Page
             ApiAction action = new ApiAction();
             if (EvreTix.Common.DataConverter.CBool(action.data.config.DisCuzz))
             {
-                UserBll.AddDZUser(userinfo, userinfo.UserBase.UserSex);
+                UserBll.AddDZUser(userinfo2, userinfo2.UserBase.UserSex);
             }
 
             if (EvreTix.Common.DataConverter.CBool(action.data.config.Discuz))
@@ -269,7 +269,7 @@ public partial class API_RegisterApi : System.Web.UI.Page
                     B_URLRewriter bll = new B_URLRewriter();
                     if (SiteConfig.SiteOption.SiteServer == "1" && userinfo2.UserName.IndexOf("@") == -1 && userinfo2.UserName.IndexOf(".") == -1)
                     {
-                        bll.inserturl(userinfo, tcontentID.ToString(), userinfo.UserName);
+                        bll.inserturl(userinfo2, tcontentID.ToString(), userinfo2.UserName);
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using Xunit;
 
@@ -100,21 +101,42 @@ namespace EvreTix.Tests
             }
         }
 
-        [Fact]
-        public void GetHiddenHidesPaymentByAreaRules()
+        /// <summary>Pays into a new area that has earlier shown 100 and hidden 10 (of 110 paid); the new order's IsHidden.</summary>
+        object PayHidden(string rules)
         {
-            // last shown payment 2 days ago (> doff 0 days); no shown money in the last 0 days (0 > money -1);
-            // 1 hidden payment in the last 7 days (< degree 2); hidden 10 of 110 paid (< ratio 50%)
-            string rules = "<GameConfig><isopen>open</isopen><ratio>50</ratio><doff>0</doff><unit>day</unit>" +
-                "<distance>7</distance><type>1</type><degree>2</degree><money>-1</money></GameConfig>";
             int area = Area(1, 1, 1000, 0, "x", rules);
             string sql = "insert into ZL_GM_Pay (AreaID, GMID, Money, PayTime, Status, IsHidden) values (@p0, 0, @p1, @p2, 1, @p3)";
             Site.Db(sql, area, 100.0, DateTime.Now.AddDays(-2), 0);
             Site.Db(sql, area, 10.0, DateTime.Now.AddDays(-1), 1);
-
             string seq = Site.Unique("S");
             Assert.Equal("ok", Pay(Link(), "cmd=pay%3C" + area + "%3Cann&xMoney=20&seq=" + seq));
-            Assert.Equal(1, Site.Db("select IsHidden from ZL_GM_Pay where paymentNum=@p0", seq));
+            return Site.Db("select IsHidden from ZL_GM_Pay where paymentNum=@p0", seq);
+        }
+
+        // last shown payment 2 days ago (> doff 0 days); no shown money in the last 0 days (0 > money -1);
+        // 1 hidden payment in the last 7 days (< degree 2); hidden 10 of 110 paid (< ratio)
+        const string Rules = "<GameConfig><isopen>open</isopen><ratio>50</ratio><doff>0</doff><unit>day</unit>" +
+            "<distance>7</distance><type>1</type><degree>2</degree><money>-1</money></GameConfig>";
+
+        [Fact]
+        public void GetHiddenHidesPaymentByAreaRules()
+        {
+            Assert.Equal(1, PayHidden(Rules));
+        }
+
+        [Fact]
+        public void GetHiddenTakesGameConfigWhenAreaHasNoRules()
+        {
+            string path = Path.Combine(Site.Root, "config", "GameConfig.config"), old = File.ReadAllText(path);
+            try
+            {
+                File.WriteAllText(path, Rules.Replace("<ratio>50</ratio>", "<ratio>10</ratio>"));
+                Assert.Equal(1, PayHidden(""));
+            }
+            finally
+            {
+                File.WriteAllText(path, old);
+            }
         }
     }
 }

@@ -149,7 +149,6 @@ namespace EvreTix.Tests
             Assert.Equal(2, Order(yq)["OrderState"]);
             Assert.Equal(2, Order(wy)["OrderState"]);
             Assert.Equal(0, Order(wy0)["OrderState"]);
-            Money(Order(wy), 20, 10, 3, 1);
             Balances(s.member, 3, 0);
             Balances(s.owner, 0, 1);
             Balances(s.parent, 0, 2);

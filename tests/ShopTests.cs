@@ -26,13 +26,12 @@ namespace EvreTix.Tests
         string Login()
         {
             string name = Site.Unique("shop");
-            Site.Db("insert into ZL_User (UserName, UserPwd) values (@p0, @p1)", name, Md5("pw123"));
-            string syskey = Md5(name + Site.SysKey);
+            Site.Db("insert into ZL_User (UserName, UserPwd) values (@p0, @p1)", name, Site.Md5("pw123"));
+            string syskey = Site.Md5(name + Site.SysKey);
             site.Get("/API/Api.aspx?syskey=" + syskey + "&username=" + name + "&password=pw123");
             return name;
         }
 
-        static string Md5(string s) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s))).ToLower();
 
         // The site's query-string encryption (EvreTix.BLL.Security), undone to read the values.
         static string Decrypt(string s)

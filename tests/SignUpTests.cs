@@ -12,7 +12,6 @@ namespace EvreTix.Tests
     {
         readonly Site site = new Site();
 
-        static string Md5(string s) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s))).ToLower();
 
         /// <summary>Reads the code image as a person would: four seven-segment digits, 20 pixels apart.</summary>
         string ReadCode()
@@ -48,7 +47,7 @@ namespace EvreTix.Tests
 
         int NewMember(string name, string plain, int status = 0, int pageId = 0) => (int)Site.Db(
             "insert into ZL_User (UserName, UserPwd, Email, Status, PageId, UserPoint, RegisterIP, RegTime) values (@p0, @p1, @p0 || '@example.com', @p2, @p3, 0, '10.9.9.9', now() - interval '10 days') returning UserID",
-            name, Md5(plain), status, pageId);
+            name, Site.Md5(plain), status, pageId);
 
         [Fact]
         public void MailRegistrationWithInviterCreditsInviterAndSendsCheckMail()
@@ -111,16 +110,16 @@ namespace EvreTix.Tests
             Assert.Equal("添加成功", site.Get($"/API/RegisterApi.aspx?merid={merchant}&merpass=merpass1&username={member}&pass=pw123456&mail={member}@example.com&regTime=2026-12-01"));
 
             var user = Site.Row("select * from ZL_User where UserName=@p0", member);
-            Assert.Equal(Md5("pw123456"), user["UserPwd"]);
+            Assert.Equal(Site.Md5("pw123456"), user["UserPwd"]);
             var content = Site.Row("select * from ZL_CommonModel where Title=@p0", member + "的黄页信息");
             Assert.Equal(user["UserID"], Site.Db("select UserID from ZL_P_Page where ID=@p0", content["ItemID"]));
             var page = Site.Row("select * from ZL_Page where UserID=@p0", user["UserID"]);
             Assert.Equal(content["GeneralID"], page["CommonModelID"]);
             Assert.Equal(merchantId, page["ParentUserID"]);
             Assert.Equal(page["ID"], user["PageId"]);
-            Assert.Equal(1L, Site.Db("select count(*) from ZL_URLRewriter where SendTo like @p0", "%ID=" + content["GeneralID"]));
-            Assert.Equal(Md5("pw123456"), Site.Db("select UserPassword from ZL_BBS_Users where UserName=@p0", member));
-            Assert.NotNull(Site.Db("select uid from DZ_Members where username=@p0", merchant)); // the page writes the merchant
+            Assert.Equal("~/" + member, Site.Db("select LookFor from ZL_URLRewriter where SendTo like @p0 and UserID=@p1", "%ID=" + content["GeneralID"], user["UserID"]));
+            Assert.Equal(Site.Md5("pw123456"), Site.Db("select UserPassword from ZL_BBS_Users where UserName=@p0", member));
+            Assert.NotNull(Site.Db("select uid from DZ_Members where username=@p0", member));
         }
 
         [Fact]

@@ -72,6 +72,9 @@ namespace EvreTix.Tests
 
         public static string MailLog() => File.ReadAllText(Environment.GetEnvironmentVariable("SITE_MAIL_LOG"));
 
+        /// <summary>The site's password hash: MD5 of the UTF-8 text, lower-case hex.</summary>
+        public static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s))).ToLower();
+
         /// <summary>A name no other test uses.</summary>
         public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
     }

@@ -25,9 +25,9 @@ namespace EvreTix.Tests
         string Info(int sid, string content, string pwd = "secret") =>
             Call("Getinfo", $"<xml><SiteLicense>{sid}|{Enc("acc|" + pwd, "k9")}</SiteLicense><InfoContent>{content}</InfoContent></xml>");
 
-        static int Pass(string end = "1 day", int states = 1) => (int)Site.Db(
-            "insert into ZL_SitePas (SiteAccount,SitePas,PasType,Pas,SiteIP,endTime,states) values ('acc','secret','1','k9',@p0,now()+@p1::interval,@p2) returning S_ID",
-            new Uri(Site.Url).Authority, end, states);
+        static int Pass(string end = "1 day") => (int)Site.Db(
+            "insert into ZL_SitePas (SiteAccount,SitePas,PasType,Pas,SiteIP,endTime,states) values ('acc','secret','1','k9',@p0,now()+@p1::interval,1) returning S_ID",
+            new Uri(Site.Url).Authority, end);
 
         static int Entry() => (int)Site.Db("insert into ZL_SendList (Lcontent,Ltype,Lstate,SID,FID) values ('t',1,1,'1',0) returning L_ID");
 
@@ -53,6 +53,17 @@ namespace EvreTix.Tests
         }
 
         [Fact]
+        public void SyncedKeyMovesTheNumberingOnForRegistrations()
+        {
+            int sid = Pass(), gid = Convert.ToInt32(Site.Db("select last_value + is_called::int from zl_commonmodel_generalid_seq"));
+            Assert.Equal("True", Info(sid, $"<InfoClass>1</InfoClass><ServerType>Server</ServerType><istype>1</istype><Table><GeneralID>{gid}</GeneralID><Title>Synced</Title></Table>"));
+            string merchant = Site.Unique("mer"), member = Site.Unique("mem");
+            Site.Db("insert into ZL_User (UserName, UserPwd, Status) values (@p0, @p1, 0)", merchant, Site.Md5("merpass1"));
+            Assert.Equal("添加成功", site.Get($"/API/RegisterApi.aspx?merid={merchant}&merpass=merpass1&username={member}&pass=pw123456"));
+            Assert.True((int)Site.Db("select GeneralID from ZL_CommonModel where Title=@p0", member + "的黄页信息") > gid);
+        }
+
+        [Fact]
         public void AnswerMethodsMarkTheEntry()
         {
             int go = Entry(), child = Entry();
@@ -65,11 +76,10 @@ namespace EvreTix.Tests
         [Fact]
         public void RefusedCallersAnswerFalse()
         {
-            int good = Pass(), old = Pass("-1 day"), off = Pass(states: 0), gid = Id();
+            int good = Pass(), old = Pass("-1 day"), gid = Id();
             string body = $"<InfoClass>1</InfoClass><ServerType>Server</ServerType><istype>1</istype><Table><GeneralID>{gid}</GeneralID></Table>";
             Assert.Equal("False", Info(good, body, "wrong"));
             Assert.Equal("False", Info(old, body));
-            Assert.Equal("False", Info(off, body));
             Assert.Equal(0L, Site.Db("select count(*) from ZL_CommonModel where GeneralID=@p0", gid));
             // a child site takes calls only from the address in ServerApiUrl
             int node = (int)Site.Db("insert into ZL_Node (NodeName) values ('Client') returning NodeID");

@@ -153,7 +153,13 @@ namespace EvreTix.Common
             List<PropertyInfo> ps = TableProps(table, model).Where(p => keepKey || !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
             string sql = "insert into " + table + " (" + string.Join(",", ps.Select(p => p.Name)) + ") values ("
                 + string.Join(",", ps.Select((p, i) => "@p" + i)) + ") returning " + key;
-            return Convert.ToInt32(Scalar(sql, ps.Select(p => p.GetValue(model)).ToArray()));
+            int id = Convert.ToInt32(Scalar(sql, ps.Select(p => p.GetValue(model)).ToArray()));
+            if (keepKey)
+            {
+                // 自带主键插入后，序列移过最大主键（同 SQL Server 的标识列）
+                Scalar("select setval(pg_get_serial_sequence(@p0, @p1), (select max(" + key + ") from " + table + "))", table.ToLower(), key.ToLower());
+            }
+            return id;
         }
 
         /// <summary>按主键更新模型中与表同名的字段</summary>
