@@ -1,8 +1,8 @@
 public partial class API_SitePortApi
 {
     /// <summary>
-    /// The page's case labels name the enum EvreTix.ZLEnum.Site, which the inherited Control.Site (an ISite)
-    /// would hide; a member of the enum's own type lets "Site.SiteUser" bind to the enum.
+    /// 页面的 case 标签用枚举 EvreTix.ZLEnum.Site，继承来的 Control.Site（ISite）会将其遮住；
+    /// 以枚举本身类型的成员，使 "Site.SiteUser" 指向枚举
     /// </summary>
     protected new EvreTix.ZLEnum.Site Site
     {

@@ -4,7 +4,9 @@ using System.Drawing.Imaging;
 using System.IO;
 using EvreTix.Common;
 
-/// <summary>验证码图片：四位随机数字以七段笔画画出，存入 Session["ValidateCode"]</summary>
+/// <summary>
+/// 验证码图片：四位随机数字以七段笔画画出，存入 Session["ValidateCode"]
+/// </summary>
 public partial class API_ValidateCode : System.Web.UI.Page
 {
     // 各数字亮起的笔画，位 0-6 依次为：上、右上、右下、下、左下、左上、中

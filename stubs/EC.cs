@@ -1,4 +1,4 @@
-// Small working replacement for the outside EC helper library: only GetRemoteObj.Url is called.
+// 外部 EC 辅助库的小型可用替代：只有 GetRemoteObj.Url 被调用。
 using System.Net;
 using System.Text;
 
@@ -6,7 +6,9 @@ namespace EC
 {
     public class GetRemoteObj
     {
-        /// <summary>远程页面的文本；取不到时为 ""</summary>
+        /// <summary>
+        /// 远程页面的文本；取不到时为 ""
+        /// </summary>
         public string Url(string url)
         {
             try

@@ -1,6 +1,6 @@
-// Stand-in for the outside member-centre client library (ucApi), which cannot be had here.
-// It holds only what this site calls: the page base class of api_uc.aspx and uc_user_register.
-// There is no member centre behind it: the page answers "-1" (refused) and registration fails with -1.
+// 外部会员中心客户端库（ucApi）的替身，此处无法取得。
+// 只含本站调用的部分：api_uc.aspx 的页面基类与 uc_user_register。
+// 其后没有会员中心：页面回答 "-1"（拒绝），注册返回 -1 失败。
 namespace ucApi
 {
     public static class Func

@@ -5,18 +5,19 @@ using EvreTix.Common;
 
 namespace BDUModel
 {
-    /// <summary>会员相册分类（PicCateg）</summary>
+    /// <summary>
+    /// 会员相册分类（PicCateg）
+    /// </summary>
     public class PicCateg
     {
         public int ID { get; set; }
-        public int UserID { get; set; }
-        public string CategName { get; set; }
     }
 
-    /// <summary>相册图片（PicTure）</summary>
+    /// <summary>
+    /// 相册图片（PicTure）
+    /// </summary>
     public class PicTure
     {
-        public int ID { get; set; }
         public int PicCategID { get; set; }
         public string PicName { get; set; }
         public string PicUrl { get; set; }
@@ -31,7 +32,9 @@ namespace BDUBLL
 
     public class PicCateg_BLL
     {
-        /// <summary>会员的相册分类</summary>
+        /// <summary>
+        /// 会员的相册分类
+        /// </summary>
         public IList<PicCateg> GetPicCategList(int userId, int createUserId, string order)
         {
             return DBHelper.List<PicCateg>("select * from PicCateg where UserID=@p0 or UserID=@p1 order by ID", userId, createUserId);

@@ -4,7 +4,9 @@ using EvreTix.Model;
 
 namespace EvreTix.PdoApi
 {
-    /// <summary>论坛整合开关，读自 Config/pdo.config</summary>
+    /// <summary>
+    /// 论坛整合开关，读自 Config/pdo.config
+    /// </summary>
     public class ApiAction
     {
         public ApiAction()
@@ -25,7 +27,9 @@ namespace EvreTix.DZNT
 {
     public class UserBll
     {
-        /// <summary>会员写入论坛会员表</summary>
+        /// <summary>
+        /// 会员写入论坛会员表
+        /// </summary>
         public static bool AddDZUser(M_UserInfo user, bool sex)
         {
             return DBHelper.Exec("insert into DZ_Members (username, password, email, gender, regdate, credits) values (@p0, @p1, @p2, @p3, now(), 0)",

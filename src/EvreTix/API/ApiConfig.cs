@@ -7,7 +7,9 @@ using EvreTix.Model;
 
 namespace EvreTix.API
 {
-    /// <summary>整合接口设置（Config/pdo.config）</summary>
+    /// <summary>
+    /// 整合接口设置（Config/pdo.config）
+    /// </summary>
     public class ApiConfig
     {
         public ApiConfig(string path)
@@ -36,11 +38,16 @@ namespace EvreTix.API
 
     public class ExpOrderMan
     {
-        /// <summary>登录会员的积分：blogpoint 本站积分，dizpoint 论坛积分；未登录时为 null</summary>
+        /// <summary>
+        /// 登录会员的积分：blogpoint 本站积分，dizpoint 论坛积分；未登录时为 null
+        /// </summary>
         public Dictionary<string, int> GetUserPoint()
         {
             M_UserInfo user = new B_User().GetLogin();
-            if (user.UserID == 0) return null;
+            if (user.UserID == 0)
+            {
+                return null;
+            }
             Dictionary<string, int> points = new Dictionary<string, int>();
             points["blogpoint"] = DataConverter.CLng(user.UserPoint);
             points["dizpoint"] = DataConverter.CLng(DBHelper.Scalar("select credits from DZ_Members where username=@p0", user.UserName));

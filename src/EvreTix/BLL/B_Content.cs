@@ -11,7 +11,9 @@ namespace EvreTix.BLL
 {
     public class B_Model
     {
-        /// <summary>黄页模型（ModelType 3）</summary>
+        /// <summary>
+        /// 黄页模型（ModelType 3）
+        /// </summary>
         public DataTable GetListPage()
         {
             return DBHelper.Query("select * from ZL_Model where ModelType=3 order by ModelID");
@@ -20,7 +22,9 @@ namespace EvreTix.BLL
 
     public class B_ModelField
     {
-        /// <summary>表名与 where 子句（调用方给出）查询</summary>
+        /// <summary>
+        /// 表名与 where 子句（调用方给出）查询
+        /// </summary>
         public DataTable SelectTableName(string table, string where)
         {
             return DBHelper.Query("select * from " + table + " " + where);
@@ -36,7 +40,9 @@ namespace EvreTix.BLL
 
     public class B_Content
     {
-        /// <summary>字段值写入模型自身的表，再写公共内容行；返回内容 ID</summary>
+        /// <summary>
+        /// 字段值写入模型自身的表，再写公共内容行；返回内容 ID
+        /// </summary>
         public int AddContent(DataTable fields, M_CommonData data)
         {
             List<DataRow> rows = fields.Rows.Cast<DataRow>().ToList();
@@ -66,7 +72,9 @@ namespace EvreTix.BLL
             return DBHelper.Get<M_Page>("select * from ZL_Page where ID=@p0", id);
         }
 
-        /// <summary>按会员 PageId 所存的黄页 ID 取黄页</summary>
+        /// <summary>
+        /// 按会员 PageId 所存的黄页 ID 取黄页
+        /// </summary>
         public M_Page GetSelectByGID(int gid)
         {
             return GetSelect(gid);
@@ -80,7 +88,9 @@ namespace EvreTix.BLL
 
     public class B_URLRewriter
     {
-        /// <summary>会员黄页的 URL 重写规则</summary>
+        /// <summary>
+        /// 会员黄页的 URL 重写规则
+        /// </summary>
         public bool inserturl(M_UserInfo user, string contentId, string name)
         {
             return DBHelper.Exec("insert into ZL_URLRewriter (UserID, UserName, LookFor, SendTo) values (@p0, @p1, @p2, @p3)",
@@ -125,7 +135,9 @@ namespace EvreTix.BLL
         }
     }
 
-    /// <summary>查询串加解密：TripleDES，URL 安全的 Base64</summary>
+    /// <summary>
+    /// 查询串加解密：TripleDES，URL 安全的 Base64
+    /// </summary>
     public class Security
     {
         static readonly byte[] Key = Encoding.ASCII.GetBytes("EvreTixQueryStringKey024");
@@ -159,7 +171,7 @@ namespace EvreTix.BLL
     {
         public M_RebateOrder GetSelByOrderID(string orderNo)
         {
-            return DBHelper.Get<M_RebateOrder>("select * from ZL_RebateOrder where OrderNo=@p0", orderNo ?? "");
+            return DBHelper.Get<M_RebateOrder>("select * from ZL_RebateOrder where OrderNo=@p0", orderNo);
         }
 
         public int GetInsert(M_RebateOrder model)
@@ -177,7 +189,7 @@ namespace EvreTix.BLL
     {
         public M_Shopsite GetSelByName(string name)
         {
-            return DBHelper.Get<M_Shopsite>("select * from ZL_Shopsite where ShopName=@p0", name ?? "");
+            return DBHelper.Get<M_Shopsite>("select * from ZL_Shopsite where ShopName=@p0", name);
         }
     }
 

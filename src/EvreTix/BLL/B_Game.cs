@@ -13,7 +13,9 @@ namespace EvreTix.BLL
         }
     }
 
-    /// <summary>游戏充值记录（ZL_GM_Pay）</summary>
+    /// <summary>
+    /// 游戏充值记录（ZL_GM_Pay）
+    /// </summary>
     public class B_GM_Pay
     {
         public DataTable Select_Where(string where, string fields, string order)
@@ -28,16 +30,20 @@ namespace EvreTix.BLL
 
         public M_GM_Pay GetPayBypmn(string paymentNum)
         {
-            return DBHelper.Get<M_GM_Pay>("select * from ZL_GM_Pay where paymentNum=@p0 order by ID desc", paymentNum ?? "");
+            return DBHelper.Get<M_GM_Pay>("select * from ZL_GM_Pay where paymentNum=@p0 order by ID desc", paymentNum);
         }
 
-        /// <summary>该区已屏蔽的充值金额</summary>
+        /// <summary>
+        /// 该区已屏蔽的充值金额
+        /// </summary>
         public double isHidden(int gmId, int areaId)
         {
             return DataConverter.CDouble(DBHelper.Scalar("select sum(Money) from ZL_GM_Pay where IsHidden=1 and Status=1 and GMID=@p0 and AreaID=@p1", gmId, areaId));
         }
 
-        /// <summary>该区全部已付充值金额</summary>
+        /// <summary>
+        /// 该区全部已付充值金额
+        /// </summary>
         public double success(int gmId, int areaId)
         {
             return DataConverter.CDouble(DBHelper.Scalar("select sum(Money) from ZL_GM_Pay where Status=1 and GMID=@p0 and AreaID=@p1", gmId, areaId));

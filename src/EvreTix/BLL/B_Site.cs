@@ -5,7 +5,9 @@ using EvreTix.Model;
 
 namespace EvreTix.BLL
 {
-    /// <summary>站群子站授权（ZL_SitePas）</summary>
+    /// <summary>
+    /// 站群子站授权（ZL_SitePas）
+    /// </summary>
     public class B_SitePas
     {
         public DataTable Select_Where(string where, string fields, string order)
@@ -19,7 +21,9 @@ namespace EvreTix.BLL
         }
     }
 
-    /// <summary>站群收到的信息（ZL_SiteInfoXMl）</summary>
+    /// <summary>
+    /// 站群收到的信息（ZL_SiteInfoXMl）
+    /// </summary>
     public class B_SiteInfoXMl
     {
         public M_SiteInfoXMl GetSelect(int gid, int type, int fid)
@@ -51,7 +55,9 @@ namespace EvreTix.BLL
         }
     }
 
-    /// <summary>站群发送队列（ZL_SendList）</summary>
+    /// <summary>
+    /// 站群发送队列（ZL_SendList）
+    /// </summary>
     public class B_SendList
     {
         public int GetInsert(string content, int type, int state, string sid, int fid)
@@ -66,7 +72,9 @@ namespace EvreTix.BLL
         }
     }
 
-    /// <summary>站群发布方案（ZL_Program）</summary>
+    /// <summary>
+    /// 站群发布方案（ZL_Program）
+    /// </summary>
     public class B_Program
     {
         public M_Program GetSelect(int fid)

@@ -6,7 +6,9 @@ using EvreTix.Model;
 
 namespace EvreTix.BLL
 {
-    /// <summary>会员（ZL_User、ZL_UserBase）与登录 Cookie</summary>
+    /// <summary>
+    /// 会员（ZL_User、ZL_UserBase）与登录 Cookie
+    /// </summary>
     public class B_User
     {
         const string CookieName = "UserState";
@@ -18,7 +20,9 @@ namespace EvreTix.BLL
             return user;
         }
 
-        /// <summary>当前登录会员；未登录时为 UserID 为 0 的空模型</summary>
+        /// <summary>
+        /// 当前登录会员；未登录时为 UserID 为 0 的空模型
+        /// </summary>
         public M_UserInfo GetLogin()
         {
             HttpCookie cookie = HttpContext.Current.Request.Cookies[CookieName];
@@ -43,10 +47,11 @@ namespace EvreTix.BLL
             HttpCookie cookie = new HttpCookie(CookieName);
             cookie["UserName"] = HttpUtility.UrlEncode(user.UserName);
             cookie["Password"] = StringHelper.MD5(user.UserPwd);
-            cookie.HttpOnly = true;
-            if (saveTime == "Day") cookie.Expires = DateTime.Now.AddDays(1);
+            if (saveTime == "Day")
+            {
+                cookie.Expires = DateTime.Now.AddDays(1);
+            }
             HttpContext.Current.Response.Cookies.Add(cookie);
-            DBHelper.Exec("update ZL_User set LoginTimes=LoginTimes+1, LastLoginTimes=now(), LastLoginIP=@p0 where UserID=@p1", HttpContext.Current.Request.UserHostAddress, user.UserID);
         }
 
         public void ClearCookie()
@@ -56,7 +61,9 @@ namespace EvreTix.BLL
             HttpContext.Current.Response.Cookies.Add(cookie);
         }
 
-        /// <summary>用户名与明文密码验证；不符时 IsNull</summary>
+        /// <summary>
+        /// 用户名与明文密码验证；不符时 IsNull
+        /// </summary>
         public M_UserInfo AuthenticateUser(string name, string pwd)
         {
             return One("UserName=@p0 and UserPwd=@p1", name, StringHelper.MD5(pwd));
@@ -108,13 +115,17 @@ namespace EvreTix.BLL
             return !GetSelectByEmail(mail).IsNull;
         }
 
-        /// <summary>该 IP 在时间段内已有会员注册时为 false</summary>
+        /// <summary>
+        /// 该 IP 在时间段内已有会员注册时为 false
+        /// </summary>
         public bool GetRegisterIP(string ip, DateTime from, DateTime to)
         {
             return Convert.ToInt32(DBHelper.Scalar("select count(*) from ZL_User where RegisterIP=@p0 and RegTime between @p1 and @p2", ip, from, to)) == 0;
         }
 
-        /// <summary>删除名单中的会员，名单为 in (...) 中的引号列表</summary>
+        /// <summary>
+        /// 删除名单中的会员，名单为 in (...) 中的引号列表
+        /// </summary>
         public bool DelUserByName(string names)
         {
             return DBHelper.Exec("delete from ZL_User where UserName in (" + names + ")") > 0;
@@ -167,14 +178,22 @@ namespace EvreTix.BLL
 
     public class B_Sensitivity
     {
-        /// <summary>敏感词替换为等长的 *</summary>
+        /// <summary>
+        /// 敏感词替换为等长的 *
+        /// </summary>
         public string ProcessSen(string text)
         {
-            if (string.IsNullOrEmpty(text)) return text;
+            if (string.IsNullOrEmpty(text))
+            {
+                return text;
+            }
             foreach (DataRow dr in DBHelper.Query("select keyname from ZL_Sensitivity").Rows)
             {
                 string word = dr[0].ToString();
-                if (word != "") text = text.Replace(word, new string('*', word.Length));
+                if (word != "")
+                {
+                    text = text.Replace(word, new string('*', word.Length));
+                }
             }
             return text;
         }

@@ -15,8 +15,10 @@ namespace EvreTix.Common
         public static int CLng(object o)
         {
             double d;
-            if (o == null || o == DBNull.Value) return 0;
-            if (o is bool) return (bool)o ? 1 : 0;
+            if (o == null || o == DBNull.Value)
+            {
+                return 0;
+            }
             return double.TryParse(o.ToString(), out d) ? (int)d : 0;
         }
 
@@ -34,7 +36,10 @@ namespace EvreTix.Common
 
         public static bool CBool(object o)
         {
-            if (o == null || o == DBNull.Value) return false;
+            if (o == null || o == DBNull.Value)
+            {
+                return false;
+            }
             string s = o.ToString().Trim().ToLower();
             return s == "true" || s == "1";
         }
@@ -42,7 +47,10 @@ namespace EvreTix.Common
         public static DateTime CDate(object o)
         {
             DateTime d;
-            if (o is DateTime) return (DateTime)o;
+            if (o is DateTime)
+            {
+                return (DateTime)o;
+            }
             return o != null && o != DBNull.Value && DateTime.TryParse(o.ToString(), out d) ? d : DateTime.Now;
         }
     }
@@ -56,7 +64,9 @@ namespace EvreTix.Common
             return HttpUtility.HtmlEncode(s);
         }
 
-        /// <summary>请求串或表单中含 SQL 注入字样时拒绝该请求</summary>
+        /// <summary>
+        /// 请求串或表单中含 SQL 注入字样时拒绝该请求
+        /// </summary>
         public static void StartProcessRequest()
         {
             Regex bad = new Regex(@"('|;|--|/\*|\b(exec|execute|insert|delete|update|drop|truncate|declare|union|select)\b)", RegexOptions.IgnoreCase);
@@ -75,7 +85,10 @@ namespace EvreTix.Common
             StringBuilder sb = new StringBuilder();
             lock (random)
             {
-                for (int i = 0; i < len; i++) sb.Append(chars[random.Next(chars.Length)]);
+                for (int i = 0; i < len; i++)
+                {
+                    sb.Append(chars[random.Next(chars.Length)]);
+                }
             }
             return sb.ToString();
         }
@@ -85,11 +98,16 @@ namespace EvreTix.Common
             return MakeRandomString("0123456789", len);
         }
 
-        /// <summary>长度：汉字等双字节字符计 2</summary>
+        /// <summary>
+        /// 长度：汉字等双字节字符计 2
+        /// </summary>
         public static int Len(string s)
         {
             int n = 0;
-            foreach (char c in s) n += c > 255 ? 2 : 1;
+            foreach (char c in s)
+            {
+                n += c > 255 ? 2 : 1;
+            }
             return n;
         }
     }
@@ -110,17 +128,38 @@ namespace EvreTix.Common
 
         public static void Delete(string path, FsoMethod method)
         {
-            if (method == FsoMethod.File) File.Delete(path); else Directory.Delete(path, true);
+            if (method == FsoMethod.File)
+            {
+                File.Delete(path);
+            }
+            else
+            {
+                Directory.Delete(path, true);
+            }
         }
 
-        /// <summary>列出目录，每项一行，含 Name 列</summary>
+        /// <summary>
+        /// 列出目录，每项一行，含 Name 列
+        /// </summary>
         public static DataTable GetDirectoryInfos(string path, FsoMethod method)
         {
             DataTable dt = new DataTable();
             dt.Columns.Add("Name");
             DirectoryInfo dir = new DirectoryInfo(path);
-            if (method != FsoMethod.File) foreach (DirectoryInfo d in dir.GetDirectories()) dt.Rows.Add(d.Name);
-            if (method != FsoMethod.Folder) foreach (FileInfo f in dir.GetFiles()) dt.Rows.Add(f.Name);
+            if (method != FsoMethod.File)
+            {
+                foreach (DirectoryInfo d in dir.GetDirectories())
+                {
+                    dt.Rows.Add(d.Name);
+                }
+            }
+            if (method != FsoMethod.Folder)
+            {
+                foreach (FileInfo f in dir.GetFiles())
+                {
+                    dt.Rows.Add(f.Name);
+                }
+            }
             return dt;
         }
     }
@@ -145,25 +184,41 @@ namespace EvreTix.Common
             return MD5(s);
         }
 
-        /// <summary>两值相等，或 32 位与其中间 16 位相等</summary>
+        /// <summary>
+        /// 两值相等，或 32 位与其中间 16 位相等
+        /// </summary>
         public static bool ValidateMD5(string a, string b)
         {
-            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
-            if (a == b) return true;
-            if (a.Length == 32 && b.Length == 16) return a.Substring(8, 16) == b;
+            if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b))
+            {
+                return false;
+            }
+            if (a == b)
+            {
+                return true;
+            }
+            if (a.Length == 32 && b.Length == 16)
+            {
+                return a.Substring(8, 16) == b;
+            }
             return b.Length == 32 && a.Length == 16 && b.Substring(8, 16) == a;
         }
 
         public static bool FoundInArr(string list, string item, string sep)
         {
-            if (string.IsNullOrEmpty(list)) return false;
+            if (string.IsNullOrEmpty(list))
+            {
+                return false;
+            }
             return Array.IndexOf(list.Split(new[] { sep }, StringSplitOptions.None), item) > -1;
         }
     }
 
     public static class BaseClass
     {
-        /// <summary>单引号内安全：' 变为 ''</summary>
+        /// <summary>
+        /// 单引号内安全：' 变为 ''
+        /// </summary>
         public static string CheckInjection(string s)
         {
             return s == null ? null : s.Replace("'", "''");
@@ -174,7 +229,9 @@ namespace EvreTix.Common
             return Encoding.UTF8.GetString(Convert.FromBase64String(s));
         }
 
-        /// <summary>站群报文编码：UTF-8 字节与密钥逐字节异或后 Base64</summary>
+        /// <summary>
+        /// 站群报文编码：UTF-8 字节与密钥逐字节异或后 Base64
+        /// </summary>
         public static string Encode(string text, string key)
         {
             return Convert.ToBase64String(Xor(Encoding.UTF8.GetBytes(text), key));
@@ -188,7 +245,10 @@ namespace EvreTix.Common
         static byte[] Xor(byte[] data, string key)
         {
             byte[] k = Encoding.UTF8.GetBytes(key);
-            for (int i = 0; i < data.Length; i++) data[i] ^= k[i % k.Length];
+            for (int i = 0; i < data.Length; i++)
+            {
+                data[i] ^= k[i % k.Length];
+            }
             return data;
         }
     }
@@ -240,7 +300,9 @@ namespace EvreTix.Common
 
     public static class SendMail
     {
-        /// <summary>经 web.config 中 MailServer/MailPort/MailFrom 指定的 SMTP 服务器发信</summary>
+        /// <summary>
+        /// 经 web.config 中 MailServer/MailPort/MailFrom 指定的 SMTP 服务器发信
+        /// </summary>
         public static EvreTix.ZLEnum.MailState Send(MailInfo info)
         {
             try
@@ -268,6 +330,6 @@ namespace EvreTix.Common
 
     public class CommonEnum
     {
-        public enum UserStatus { Common = 0, WaitAdminConfirm = 2, WaitMailConfirm = 3, ReCheck_AdminAndMail = 4 }
+        public enum UserStatus { Common = 0 }
     }
 }

@@ -63,16 +63,26 @@ namespace EvreTix.Common
             }
         }
 
-        /// <summary>表 where 条件（调用方给出的 SQL 片段原样执行）</summary>
+        /// <summary>
+        /// 表 where 条件（调用方给出的 SQL 片段原样执行）
+        /// </summary>
         public static DataTable Select_Where(string table, string where, string fields, string order)
         {
             string sql = "select " + (string.IsNullOrEmpty(fields) ? "*" : fields) + " from " + table;
-            if (!string.IsNullOrEmpty(where)) sql += " where " + where;
-            if (!string.IsNullOrEmpty(order)) sql += " order by " + order;
+            if (!string.IsNullOrEmpty(where))
+            {
+                sql += " where " + where;
+            }
+            if (!string.IsNullOrEmpty(order))
+            {
+                sql += " order by " + order;
+            }
             return Query(sql);
         }
 
-        /// <summary>首行按列名填入模型；无行时为新模型</summary>
+        /// <summary>
+        /// 首行按列名填入模型；无行时为新模型
+        /// </summary>
         public static T Get<T>(string sql, params object[] args) where T : new()
         {
             DataTable dt = Query(sql, args);
@@ -97,7 +107,9 @@ namespace EvreTix.Common
             return model;
         }
 
-        /// <summary>XML 节点的子元素按名称填入模型</summary>
+        /// <summary>
+        /// XML 节点的子元素按名称填入模型
+        /// </summary>
         public static T FillXml<T>(XmlNode node) where T : new()
         {
             T model = new T();
@@ -112,7 +124,9 @@ namespace EvreTix.Common
             return model;
         }
 
-        /// <summary>模型写成 XML 元素</summary>
+        /// <summary>
+        /// 模型写成 XML 元素
+        /// </summary>
         public static string ToXml(object model)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
@@ -147,7 +161,9 @@ namespace EvreTix.Common
             return Props(model.GetType()).Where(p => cols.Contains(p.Name.ToLower())).ToList();
         }
 
-        /// <summary>插入模型中与表同名的字段，返回新主键（keepKey 为 false 时主键由库生成）</summary>
+        /// <summary>
+        /// 插入模型中与表同名的字段，返回新主键（keepKey 为 false 时主键由库生成）
+        /// </summary>
         public static int Insert(string table, object model, string key, bool keepKey = false)
         {
             List<PropertyInfo> ps = TableProps(table, model).Where(p => keepKey || !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();
@@ -162,7 +178,9 @@ namespace EvreTix.Common
             return id;
         }
 
-        /// <summary>按主键更新模型中与表同名的字段</summary>
+        /// <summary>
+        /// 按主键更新模型中与表同名的字段
+        /// </summary>
         public static bool Update(string table, object model, string key)
         {
             List<PropertyInfo> ps = TableProps(table, model).Where(p => !p.Name.Equals(key, StringComparison.OrdinalIgnoreCase)).ToList();

@@ -5,7 +5,9 @@ using System.Xml.Serialization;
 
 namespace EvreTix.Components
 {
-    /// <summary>站点设置，读自网站根目录下的 Config/Site.config（文件改动后重新读取）</summary>
+    /// <summary>
+    /// 站点设置，读自网站根目录下的 Config/Site.config（文件改动后重新读取）
+    /// </summary>
     public class SiteConfig
     {
         static SiteConfig current;

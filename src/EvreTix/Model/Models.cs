@@ -2,7 +2,9 @@ using System;
 
 namespace EvreTix.Model
 {
-    /// <summary>会员（ZL_User）</summary>
+    /// <summary>
+    /// 会员（ZL_User）
+    /// </summary>
     public class M_UserInfo
     {
         public M_UserInfo() { IsNull = true; UserBase = new M_Uinfo(); }
@@ -37,7 +39,9 @@ namespace EvreTix.Model
         public string Remark { get; set; }
     }
 
-    /// <summary>会员基本资料（ZL_UserBase）</summary>
+    /// <summary>
+    /// 会员基本资料（ZL_UserBase）
+    /// </summary>
     public class M_Uinfo
     {
         public int UserId { get; set; }
@@ -70,7 +74,6 @@ namespace EvreTix.Model
     public class M_Group
     {
         public int GroupID { get; set; }
-        public string GroupName { get; set; }
         public double RebateRate { get; set; }
     }
 
@@ -142,7 +145,6 @@ namespace EvreTix.Model
 
     public class M_BBS_Users
     {
-        public int UserID { get; set; }
         public string UserName { get; set; }
         public double UserMoney { get; set; }
         public string UserEmail { get; set; }
@@ -155,7 +157,9 @@ namespace EvreTix.Model
         public DateTime BankDate { get; set; }
     }
 
-    /// <summary>商品（ZL_Commodities）</summary>
+    /// <summary>
+    /// 商品（ZL_Commodities）
+    /// </summary>
     public class M_Products
     {
         public int ID { get; set; }
@@ -196,7 +200,6 @@ namespace EvreTix.Model
 
     public class M_DPanoramic
     {
-        public int ID { get; set; }
         public string PanoramicViewList { get; set; }
     }
 
@@ -226,7 +229,6 @@ namespace EvreTix.Model
     public class M_Shopsite
     {
         public int id { get; set; }
-        public string ShopName { get; set; }
         public double RebateRate { get; set; }
         public double PageRebateRate { get; set; }
         public double PrantPageRebate { get; set; }
@@ -234,9 +236,7 @@ namespace EvreTix.Model
 
     public class M_GM_Pay
     {
-        public int ID { get; set; }
         public int AreaID { get; set; }
-        public int GMID { get; set; }
         public string CardNum { get; set; }
         public int GameID { get; set; }
         public string GameIP { get; set; }
@@ -258,7 +258,6 @@ namespace EvreTix.Model
 
     public class M_Game_Area
     {
-        public int ID { get; set; }
         public int gID { get; set; }
         public int GMID { get; set; }
         public string ServerIP { get; set; }
@@ -288,7 +287,6 @@ namespace EvreTix.Model
 
     public class M_GmSql
     {
-        public int ID { get; set; }
         public int ExecuteGid { get; set; }
         public string ExecuteSql { get; set; }
         public int IsExecute { get; set; }
@@ -298,17 +296,12 @@ namespace EvreTix.Model
 
     public class M_LogInfo { }
 
-    /// <summary>站群：子站授权（ZL_SitePas）</summary>
+    /// <summary>
+    /// 站群：子站授权（ZL_SitePas）
+    /// </summary>
     public class M_SitePas
     {
-        public int S_ID { get; set; }
-        public string SiteAccount { get; set; }
-        public string SitePas { get; set; }
-        public string PasType { get; set; }
-        public string Pas { get; set; }
         public string SiteIP { get; set; }
-        public DateTime endTime { get; set; }
-        public int states { get; set; }
     }
 
     public class M_SiteInfoXMl
@@ -327,7 +320,6 @@ namespace EvreTix.Model
 
     public class M_UnionInfo
     {
-        public int U_ID { get; set; }
         public int GFID { get; set; }
         public int FType { get; set; }
         public int ISTYPE { get; set; }
@@ -337,7 +329,6 @@ namespace EvreTix.Model
 
     public class M_SendList
     {
-        public int L_ID { get; set; }
         public string Lcontent { get; set; }
         public int Ltype { get; set; }
         public int Lstate { get; set; }
@@ -345,9 +336,6 @@ namespace EvreTix.Model
         public int FID { get; set; }
         public int orderid { get; set; }
         public int Lclass { get; set; }
-        public string Lresult { get; set; }
-        public int MainDone { get; set; }
-        public int ChildDone { get; set; }
         public DateTime addtime { get; set; }
     }
 
@@ -371,15 +359,11 @@ namespace EvreTix.Model
 
     public class M_UserFriendTable
     {
-        public int ID { get; set; }
         public int UserID { get; set; }
         public int FriendID { get; set; }
         public int GroupID { get; set; }
     }
-}
 
-namespace EvreTix.Model
-{
     public class M_Node
     {
         public int NodeID { get; set; }

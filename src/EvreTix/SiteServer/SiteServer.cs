@@ -10,7 +10,9 @@ using EvreTix.Model;
 
 namespace EvreTix.SiteServer
 {
-    /// <summary>站群报文：一行数据为 &lt;Table&gt; 下的同名元素，节点与模型在 &lt;nodees&gt; 下的 &lt;Node&gt;、&lt;Model&gt; 中</summary>
+    /// <summary>
+    /// 站群报文：一行数据为 &lt;Table&gt; 下的同名元素，节点与模型在 &lt;nodees&gt; 下的 &lt;Node&gt;、&lt;Model&gt; 中
+    /// </summary>
     static class SiteXml
     {
         public static XmlDocument Load(string xml)
@@ -24,11 +26,16 @@ namespace EvreTix.SiteServer
         public static string Rows<T>(string tag, string sql, params object[] args) where T : new()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (T row in DBHelper.List<T>(sql, args)) sb.Append("<" + tag + ">" + DBHelper.ToXml(row) + "</" + tag + ">");
+            foreach (T row in DBHelper.List<T>(sql, args))
+            {
+                sb.Append("<" + tag + ">" + DBHelper.ToXml(row) + "</" + tag + ">");
+            }
             return sb.ToString();
         }
 
-        /// <summary>按主键有则更新、无则插入</summary>
+        /// <summary>
+        /// 按主键有则更新、无则插入
+        /// </summary>
         public static void Save(string table, object model, string key, int id)
         {
             if (DataConverter.CLng(DBHelper.Scalar("select count(*) from " + table + " where " + key + "=@p0", id)) > 0)
@@ -40,13 +47,17 @@ namespace EvreTix.SiteServer
 
     public class SiteUser
     {
-        /// <summary>授权串 "S_ID|编码后的 帐号|密码" 中的 S_ID</summary>
+        /// <summary>
+        /// 授权串 "S_ID|编码后的 帐号|密码" 中的 S_ID
+        /// </summary>
         public string GetID(string licence)
         {
             return licence.Split('|')[0];
         }
 
-        /// <summary>以授权行的 Pas 为密钥解出 {帐号, 密码}；解不出时为空数组</summary>
+        /// <summary>
+        /// 以授权行的 Pas 为密钥解出 {帐号, 密码}；解不出时为空数组
+        /// </summary>
         public string[] GetLicenseList(string licence, string pasType, string pas)
         {
             try
@@ -60,7 +71,9 @@ namespace EvreTix.SiteServer
             }
         }
 
-        /// <summary>&lt;Table&gt; 中的会员与基本资料，UserPwd 为 Base64</summary>
+        /// <summary>
+        /// &lt;Table&gt; 中的会员与基本资料，UserPwd 为 Base64
+        /// </summary>
         public M_UserInfo GetUserInfo(string xml)
         {
             XmlNode table = SiteXml.Load(xml).DocumentElement;
@@ -68,8 +81,14 @@ namespace EvreTix.SiteServer
             user.UserBase = DBHelper.FillXml<M_Uinfo>(table);
             user.RegTime = DateTime.Now;
             user.LastLockTime = user.LastLoginTimes = user.LastPwdChangeTime = DateTime.Now;
-            if (user.GroupID == 0) user.GroupID = new B_Group().DefaultGroupID();
-            if (string.IsNullOrEmpty(user.CheckNum)) user.CheckNum = DataSecurity.MakeRandomString("abcdefghijklmnopqrstuvwxyz0123456789", 10);
+            if (user.GroupID == 0)
+            {
+                user.GroupID = new B_Group().DefaultGroupID();
+            }
+            if (string.IsNullOrEmpty(user.CheckNum))
+            {
+                user.CheckNum = DataSecurity.MakeRandomString("abcdefghijklmnopqrstuvwxyz0123456789", 10);
+            }
             return user;
         }
 
@@ -81,11 +100,16 @@ namespace EvreTix.SiteServer
 
     public class SiteContent
     {
-        /// <summary>保存 &lt;Table&gt; 所带的公共内容行（GeneralID 有则更新）</summary>
+        /// <summary>
+        /// 保存 &lt;Table&gt; 所带的公共内容行（GeneralID 有则更新）
+        /// </summary>
         public bool mustChange(string xml, int sid)
         {
             M_CommonData data = DBHelper.FillXml<M_CommonData>(SiteXml.Load(xml).DocumentElement);
-            if (data.GeneralID <= 0) return false;
+            if (data.GeneralID <= 0)
+            {
+                return false;
+            }
             SiteXml.Save("ZL_CommonModel", data, "GeneralID", data.GeneralID);
             return true;
         }
@@ -113,7 +137,9 @@ namespace EvreTix.SiteServer
 
     public class SiteNode
     {
-        /// <summary>保存 &lt;nodees&gt; 所带的节点与模型</summary>
+        /// <summary>
+        /// 保存 &lt;nodees&gt; 所带的节点与模型
+        /// </summary>
         public bool sendNandM(string xml)
         {
             XmlDocument doc = SiteXml.Load(xml);
@@ -164,7 +190,9 @@ namespace EvreTix.SiteServer
 
     public class SiteHelper
     {
-        /// <summary>以站群编码（密钥 111）POST 报文，返回对方的回答</summary>
+        /// <summary>
+        /// 以站群编码（密钥 111）POST 报文，返回对方的回答
+        /// </summary>
         public string Sendinfo(string url, string xml)
         {
             try
@@ -182,7 +210,9 @@ namespace EvreTix.SiteServer
         }
     }
 
-    /// <summary>发送队列的结果与完成标记</summary>
+    /// <summary>
+    /// 发送队列的结果与完成标记
+    /// </summary>
     public class SendList
     {
         public bool UpList(int lid, string result)

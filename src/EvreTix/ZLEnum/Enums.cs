@@ -1,11 +1,15 @@
 namespace EvreTix.ZLEnum
 {
-    /// <summary>发信结果：Succeed 与 ok 均为已发出</summary>
+    /// <summary>
+    /// 发信结果：Succeed 与 ok 均为已发出
+    /// </summary>
     public enum MailState { Succeed = 0, ok = 0, Failure = 1 }
 
     public enum UserStatus { Common = 0, WaitAdminConfirm = 2, WaitMailConfirm = 3, ReCheck_AdminAndMail = 4 }
 
-    /// <summary>站群信息类别（11-16 为 SiteAll 的专用编号，不可占用）</summary>
+    /// <summary>
+    /// 站群信息类别（11-16 为 SiteAll 的专用编号，不可占用）
+    /// </summary>
     public enum Site { SiteUser = 0, SiteContent = 1, SiteNode = 2, SiteLabel = 3, SiteModel = 4, SiteConfig = 5, SiteMoney = 6, SiteAction = 7, SiteClientReturn = 8, SiteOnly = 9 }
 
     public enum ModelEnum { Content = 1 }
