@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Net.Http;
 using Xunit;
 
@@ -127,16 +126,7 @@ namespace EvreTix.Tests
         [Fact]
         public void GetHiddenTakesGameConfigWhenAreaHasNoRules()
         {
-            string path = Path.Combine(Site.Root, "config", "GameConfig.config"), old = File.ReadAllText(path);
-            try
-            {
-                File.WriteAllText(path, Rules.Replace("<ratio>50</ratio>", "<ratio>10</ratio>"));
-                Assert.Equal(1, PayHidden(""));
-            }
-            finally
-            {
-                File.WriteAllText(path, old);
-            }
+            Site.WithFile("config/GameConfig.config", s => Rules.Replace("<ratio>50</ratio>", "<ratio>10</ratio>"), () => Assert.Equal(1, PayHidden("")));
         }
     }
 }

@@ -70,6 +70,14 @@ namespace EvreTix.Tests
             return row;
         }
 
+        /// <summary>Runs act with the web root's file changed by change, and puts the file back after.</summary>
+        public static void WithFile(string path, Func<string, string> change, Action act)
+        {
+            string full = Path.Combine(Root, path), old = File.ReadAllText(full);
+            try { File.WriteAllText(full, change(old)); act(); }
+            finally { File.WriteAllText(full, old); }
+        }
+
         public static string MailLog() => File.ReadAllText(Environment.GetEnvironmentVariable("SITE_MAIL_LOG"));
 
         /// <summary>The site's password hash: MD5 of the UTF-8 text, lower-case hex.</summary>

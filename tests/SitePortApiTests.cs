@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -35,12 +34,7 @@ namespace EvreTix.Tests
 
         static object Col(string col, int lid) => Site.Db("select " + col + " from ZL_SendList where L_ID=@p0", lid);
 
-        static void WithConfig(Func<string, string> change, Action act)
-        {
-            string path = Path.Combine(Site.Root, "Config", "Site.config"), old = File.ReadAllText(path);
-            try { File.WriteAllText(path, change(old)); act(); }
-            finally { File.WriteAllText(path, old); }
-        }
+        static void WithConfig(Func<string, string> change, Action act) => Site.WithFile("Config/Site.config", change, act);
 
         [Fact]
         public void GoodLicenceStoresContentAndMainAnsWerUpdatesTheEntry()
