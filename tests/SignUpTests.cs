@@ -119,7 +119,7 @@ namespace EvreTix.Tests
             Assert.Equal(page["ID"], user["PageId"]);
             Assert.Equal("~/" + member, Site.Db("select LookFor from ZL_URLRewriter where SendTo like @p0 and UserID=@p1", "%ID=" + content["GeneralID"], user["UserID"]));
             Assert.Equal(Site.Md5("pw123456"), Site.Db("select UserPassword from ZL_BBS_Users where UserName=@p0", member));
-            Assert.NotNull(Site.Db("select uid from DZ_Members where username=@p0", member));
+            Assert.Equal(Site.Md5("pw123456"), Site.Db("select password from DZ_Members where username=@p0", member));
         }
 
         [Fact]

@@ -33,7 +33,7 @@ namespace EvreTix.DZNT
         public static bool AddDZUser(M_UserInfo user, bool sex)
         {
             return DBHelper.Exec("insert into DZ_Members (username, password, email, gender, regdate, credits) values (@p0, @p1, @p2, @p3, now(), 0)",
-                user.UserName, user.UserPwd, user.Email, sex ? 1 : 0) > 0;
+                user.UserName, StringHelper.MD5(user.UserPwd), user.Email, sex ? 1 : 0) > 0;
         }
     }
 }
