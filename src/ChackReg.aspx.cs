@@ -48,6 +48,7 @@ public partial class API_ChackReg : System.Web.UI.Page
             else
             {
                 endcode = "true";
+                Session["ValidateCode"] = null;//验证码只用一次
             }
         }
         else
@@ -87,7 +88,7 @@ public partial class API_ChackReg : System.Web.UI.Page
                 long lbip = IpToInt(bip);
                 long leip = IpToInt(eip);
                 long lip = IpToInt(regip);
-                if (lip > lbip && lip < leip && (bu.GetRegisterIP(regip, lastTime, regtime) == false))
+                if (lip >= lbip && lip <= leip && (bu.GetRegisterIP(regip, lastTime, regtime) == false))
                 {
                     Response.Write("<script>alert('同一IP不能重复注册！');location.href='Register.aspx';</script>");
                     return;
@@ -283,7 +284,7 @@ public partial class API_ChackReg : System.Web.UI.Page
             MailBody = MailBody.Replace("{$SiteName}", SiteConfig.SiteInfo.SiteName);
             MailBody = MailBody.Replace("{$SiteUrl}", SiteConfig.SiteInfo.SiteUrl);
 
-            string url = "<a target=\"_blank\" href=\"" + SiteConfig.SiteInfo.SiteUrl + "/User/AddUserCheck.aspx?UserName=" + UserName + "&CheckNum=" + CheckNum + "\">" + SiteConfig.SiteInfo.SiteUrl + "/User/AddUserCheck.aspx?UserName=" + UserName + "&CheckNum=" + CheckNum + "</a>";
+            string url = "<a target=\"_blank\" href=\"" + SiteConfig.SiteInfo.SiteUrl + "/User/AddUserCheck.aspx?UserName=" + HttpUtility.UrlEncode(UserName) + "&CheckNum=" + CheckNum + "\">" + SiteConfig.SiteInfo.SiteUrl + "/User/AddUserCheck.aspx?UserName=" + HttpUtility.UrlEncode(UserName) + "&CheckNum=" + CheckNum + "</a>";
             MailBody = MailBody.Replace("{$ClickUrl}", url);
             info.MailBody = MailBody;
             info.Subject = SiteConfig.SiteInfo.SiteName + "邮箱验证确认信";

@@ -73,9 +73,15 @@ public partial class API_MobileApi : System.Web.UI.Page
         {
             if (cmd != "")
             {
-                if (cmd.IndexOf("<") > -1)
+                if (cmd.Split('<').Length > 2)
                 {
                     string[] cmdArr = cmd.Split('<');
+                    if (b_GM_Pay.GetPayBypmn(seq).paymentNum != null)//同一流水号已记录
+                    {
+                        Response.Write("ok");
+                        Response.End();
+                        return;
+                    }
                     string pagemethon = cmdArr[0].ToString();
                     string gm_areaid = cmdArr[1].ToString();
                     string gm_username = cmdArr[2].ToString();
@@ -167,6 +173,12 @@ public partial class API_MobileApi : System.Web.UI.Page
                         }
                     }
                 }
+                else
+                {
+                    Response.Write("Error");
+                    Response.End();
+                    return;
+                }
                 Response.Write("ok");
             }
         }
@@ -248,7 +260,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                             }
                         }
                         int Value1 = int.Parse(doff); //设定的间隔
-                        int Value2 = 0; //现实的间隔
+                        long Value2 = 0; //现实的间隔
                         double Time1 = 0 - Value1; //设置反向的时间精度
                         DateTime Time2 = DateTime.MinValue;
 
@@ -263,15 +275,15 @@ public partial class API_MobileApi : System.Web.UI.Page
                                     break;
                                 case "hour":
                                     Time2 = DateTime.Now.AddHours(Time1);
-                                    Value2 = DateTime.Now.Subtract(lastTime).Hours;
+                                    Value2 = (long)DateTime.Now.Subtract(lastTime).TotalHours;
                                     break;
                                 case "minute":
                                     Time2 = DateTime.Now.AddMinutes(Time1);
-                                    Value2 = DateTime.Now.Subtract(lastTime).Minutes; ;
+                                    Value2 = (long)DateTime.Now.Subtract(lastTime).TotalMinutes; ;
                                     break;
                                 case "sec":
                                     Time2 = DateTime.Now.AddSeconds(Time1);
-                                    Value2 = DateTime.Now.Subtract(lastTime).Seconds;
+                                    Value2 = (long)DateTime.Now.Subtract(lastTime).TotalSeconds;
                                     break;
                             }
                         }

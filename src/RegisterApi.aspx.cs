@@ -103,7 +103,7 @@ public partial class API_RegisterApi : System.Web.UI.Page
             int num3 = 0;
             string tcontentTemplate = "";
             DataTable tablePageList = this.ModelBusiness.GetListPage();
-            if ((tablePageList != null) && (tablePageList.Rows.Count > 0))
+            if ((tablePageList != null) && (tablePageList.Rows.Count > 0) && num > 0)
             {
                 str = tablePageList.Rows[0]["TableName"].ToString();
                 if (str != "")
@@ -289,7 +289,7 @@ public partial class API_RegisterApi : System.Web.UI.Page
                 model.BankDate = DateTime.Now;
                 bll.GetInsert(model);
             }
-            if (flag)
+            if (flag && num > 0)
             {
                 this.Response.Write("添加成功");
 

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data;
@@ -25,7 +26,7 @@ public partial class API_ShowNodeList : System.Web.UI.Page
                 {
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
-                        sb.AppendLine("<Node label=\"" + dt.Rows[i]["NodeName"].ToString() + "\" value=\"" + dt.Rows[i]["NodeID"].ToString() + "\" ParentID=\"" + dt.Rows[i]["ParentID"].ToString() + "\">");
+                        sb.AppendLine("<Node label=\"" + SecurityElement.Escape(dt.Rows[i]["NodeName"].ToString()) + "\" value=\"" + dt.Rows[i]["NodeID"].ToString() + "\" ParentID=\"" + dt.Rows[i]["ParentID"].ToString() + "\">");
                         sb.AppendLine("</Node>");
                     }
                     dt.Dispose();

@@ -1,4 +1,5 @@
 using System;
+using System.Security;
 using System.Text;
 using System.Data.SqlClient;
 using System.Data;
@@ -44,9 +45,9 @@ public partial class API_ShowTria : System.Web.UI.Page
                         {
                             sb.AppendLine("<product>");
                             sb.AppendLine("<ID>" + dt.Rows[j]["ID"] + "</ID>");
-                            sb.AppendLine("<Proname>" + dt.Rows[j]["Proname"] + "</Proname>");
-                            sb.AppendLine("<Thumbnails>" + dt.Rows[j]["Thumbnails"] + "</Thumbnails>");
-                            sb.AppendLine("<Clearimg>" + dt.Rows[j]["Clearimg"] + "</Clearimg>");
+                            sb.AppendLine("<Proname>" + SecurityElement.Escape(dt.Rows[j]["Proname"].ToString()) + "</Proname>");
+                            sb.AppendLine("<Thumbnails>" + SecurityElement.Escape(dt.Rows[j]["Thumbnails"].ToString()) + "</Thumbnails>");
+                            sb.AppendLine("<Clearimg>" + SecurityElement.Escape(dt.Rows[j]["Clearimg"].ToString()) + "</Clearimg>");
                             double price = DataConverter.CDouble(dt.Rows[j]["LinPrice"]);
                             sb.AppendLine("<LinPrice>" + price.ToString("F2") + "</LinPrice>");
                             sb.AppendLine("</product>");

@@ -91,7 +91,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
         if (bXml != "")
         {
 
-            bXml = EvreTix.Common.BaseClass.Decode(bXml, "111");
+            bXml = EvreTix.Common.BaseClass.Decode(bXml, SiteConfig.SiteOption.SiteKey);
         }
         if (Method == "Putinfo")
         {
@@ -99,7 +99,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
             SendSite(mema);
                 
         }
-        if (Method == "ChildGO")
+        if (Method == "ChildGO" && Request.ServerVariables["REMOTE_ADDR"] == new Uri(SiteConfig.SiteOption.ServerApiUrl.Trim()).Host)
         {
             XmlDocument xd = new XmlDocument();
             xd.XmlResolver = null;
@@ -111,7 +111,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
             SendList list = new SendList();
             list.UpList(EvreTix.Common.DataConverter.CLng(LID), isG);
         }
-        if (Method == "ChildAnsWer")
+        if (Method == "ChildAnsWer" && bsp.IsSiteIP(Request.ServerVariables["REMOTE_ADDR"]))
         {
             XmlDocument xd = new XmlDocument();
             xd.XmlResolver = null;
@@ -124,7 +124,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
             list.UpList(EvreTix.Common.DataConverter.CLng(LID), isG);
             list.ApiSetListChild(LID);
         }
-        if (Method == "MainAnsWer")
+        if (Method == "MainAnsWer" && bsp.IsSiteIP(Request.ServerVariables["REMOTE_ADDR"]))
         {
             XmlDocument xd = new XmlDocument();
             xd.XmlResolver = null;
@@ -636,7 +636,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 else { userinfos.Status = (int)UserStatus.Common; }
                                 string pas = BaseClass.FromBase64String(userinfos.UserPwd);
                                 userinfos.UserPwd = StringHelper.MD5(pas);
-                                userinfos.Remark = "<UserPwd>" + pas + "</UserPwd>";
+                                userinfos.Remark = "<UserPwd>" + userinfos.UserPwd + "</UserPwd>";
                                 int idu = busers.Add(userinfos);
                                 if (idu > 0)
                                 {

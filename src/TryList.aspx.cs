@@ -5,6 +5,7 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
+using System.Security;
 using System.Text;
 using EvreTix.BLL;
 using EvreTix.Model;
@@ -53,9 +54,9 @@ public partial class API_TryList : System.Web.UI.Page
                         {
                             strXML.AppendLine("<newline>");
                             strXML.AppendLine("<ID>" + pmodel.ID + "</ID>");
-                            strXML.AppendLine("<Proname>" + pmodel.Proname + "</Proname>");
-                            strXML.AppendLine("<Thumbnails>" + pmodel.Thumbnails + "</Thumbnails>");
-                            strXML.AppendLine("<Clearimg>" + pmodel.Clearimg + "</Clearimg>");
+                            strXML.AppendLine("<Proname>" + SecurityElement.Escape(pmodel.Proname) + "</Proname>");
+                            strXML.AppendLine("<Thumbnails>" + SecurityElement.Escape(pmodel.Thumbnails) + "</Thumbnails>");
+                            strXML.AppendLine("<Clearimg>" + SecurityElement.Escape(pmodel.Clearimg) + "</Clearimg>");
                             strXML.AppendLine("</newline>");
                         }
                     }

@@ -73,8 +73,9 @@ public partial class API_Weiyi_data : System.Web.UI.Page
 
         if (DataConverter.CLng(stat) == 1)//订单成功状态
         {
+            bool paid = model.OrderState == 1;//已返利的订单不再返利
             model.OrderState = 1;//已返利
-            if (muser != null && muser.UserID > 0)
+            if (!paid && muser != null && muser.UserID > 0)
             {
                 buser.UpdateRebatesBalance(muser.UserID, muser.RebatesBalance + model.ProfileMoney);
                 M_Page mpage = bpage.GetSelect(Convert.ToInt32(muser.PageId));

@@ -74,9 +74,10 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
         rebate.OrderFbackData = DateTime.Now;
         if (status == "A")
         {
+            bool paid = rebate.OrderState == 1;//已返利的订单不再返利
             rebate.OrderState = 1;
            
-            if (usermodel != null && usermodel.UserID > 0)
+            if (!paid && usermodel != null && usermodel.UserID > 0)
             {
                 buser.UpdateRebatesBalance(usermodel.UserID, usermodel.RebatesBalance+rebate.ProfileMoney);
                 M_Page pagemodel = bpage.GetSelect(usermodel.PageId);
@@ -119,7 +120,7 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
         {
             success1 = brebate.GetInsert(rebate);
         }
-        if (!string.IsNullOrEmpty(order_no) && !string.IsNullOrEmpty(prod_money) && !string.IsNullOrEmpty(prod_count))
+        if (!string.IsNullOrEmpty(order_no) && !string.IsNullOrEmpty(prod_money) && !string.IsNullOrEmpty(prod_count) && (success1 > 0 || success))
         {
             Response.Write("1");
         }

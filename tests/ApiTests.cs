@@ -144,6 +144,7 @@ namespace EvreTix.Tests
             Assert.Equal(("1", "Api接口错误信息:安全码不正确"), Call(site, "reguser", name, RegFields(name + "@example.com"), key: Key(name + "x")));
             Assert.Equal(("1", "Api接口错误信息:程序标识 “nobody”不正确"), Call(site, "reguser", name, RegFields(name + "@example.com"), appid: "nobody"));
             Assert.Equal(0L, Count(name));
+            Assert.Equal(("1", "Api接口错误信息:处理请求时出错"), Call(site, "checkname", name, "<unclosed>")); // a malformed body
         }
 
         [Fact]

@@ -57,6 +57,11 @@ namespace EvreTix.Tests
             var gs = Site.Row("select * from ZL_GmSql where ExecuteSql=@p0", sql);
             Assert.Equal(area, gs["ExecuteGid"]);
             Assert.Equal(0, gs["IsExecute"]);
+
+            // the same seq again is acknowledged and not recorded twice
+            Assert.Equal("ok", Pay(Link(), "cmd=pay%3C" + area + "%3Cbob&xMoney=60&seq=" + seq));
+            Assert.Equal(1L, Count("ZL_GM_Pay", seq));
+            Assert.Equal(1L, Count("ZL_Payment", seq));
         }
 
         [Fact]
@@ -89,7 +94,7 @@ namespace EvreTix.Tests
             try
             {
                 string seq = Site.Unique("S");
-                Assert.Equal("ok", Pay(null, "cmd=pay&xMoney=5&seq=" + seq));
+                Assert.Equal("Error", Pay(null, "cmd=pay&xMoney=5&seq=" + seq));
                 Assert.Equal(0L, Count("ZL_GM_Pay", seq));
                 Assert.Equal(0L, Count("ZL_Payment", seq));
                 Assert.Equal("Error", Pay(null, "xMoney=5&seq=" + seq));
@@ -121,6 +126,8 @@ namespace EvreTix.Tests
         public void GetHiddenHidesPaymentByAreaRules()
         {
             Assert.Equal(1, PayHidden(Rules));
+            // 48 hours since the last shown payment, not the hours part (0) of the time since
+            Assert.Equal(1, PayHidden(Rules.Replace(">day<", ">hour<")));
         }
 
         [Fact]

@@ -136,6 +136,14 @@ namespace EvreTix.Tests
             Assert.Equal(1, Order(no)["OrderState"]);
             Balances(s.member, 8, 0);
             Balances(s.owner, 0, 2.5);
+
+            // a paid order sent again pays nothing more, on either page
+            Assert.Equal("1", Yiqifa(no, s.shop, s.member, "A"));
+            string wy = Site.Unique("WY");
+            Weiyi(wy, s.shop, s.member, "1");
+            Weiyi(wy, s.shop, s.member, "1");
+            Balances(s.member, 8 + 10, 0);
+            Balances(s.owner, 0, 2.5 + 3);
         }
 
         [Fact]

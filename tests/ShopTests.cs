@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Xunit;
 
 namespace EvreTix.Tests
@@ -59,6 +60,9 @@ namespace EvreTix.Tests
             string xml = site.Get("/API/ShowNodeList.aspx" + K);
             Assert.Contains("<Node label=\"" + top + "\" value=\"" + a + "\" ParentID=\"0\">", xml);
             Assert.Contains("<Node label=\"" + sub + "\" value=\"" + b + "\" ParentID=\"" + a + "\">", xml);
+            string amp = Site.Unique("R&D \"<x>\"");
+            Node(amp, 0);
+            Assert.Contains(XDocument.Parse(site.Get("/API/ShowNodeList.aspx" + K)).Root.Elements(), n => (string)n.Attribute("label") == amp);
             Assert.Equal("", site.Get("/API/ShowNodeList.aspx?apiKey=wrong"));
         }
 
@@ -87,12 +91,16 @@ namespace EvreTix.Tests
             Assert.Matches("<nowpage>\\s*4\\s*</nowpage>", past);
             Assert.Equal("key_error", site.Get("/API/ShowTria.aspx?apiKey=wrong&NodeID=" + top));
             Assert.Equal("key_error", site.Get("/API/ShowTria.aspx?NodeID=" + top));
+
+            string amp = Site.Unique("Tea & <Cake>");
+            Product(amp, other);
+            Assert.Equal(amp, XDocument.Parse(site.Get("/API/ShowTria.aspx" + K + "&NodeID=" + other)).Root.Elements("product").Last().Element("Proname").Value);
         }
 
         [Fact]
         public void TryListKeepsEachProductOnceInTheSession()
         {
-            string na = Site.Unique("p"), nb = Site.Unique("p");
+            string na = Site.Unique("p"), nb = Site.Unique("p & <b>");
             int a = Product(na, 0), b = Product(nb, 0);
             int unknown = (int)Site.Db("select max(ID) + 1000 from ZL_Commodities");
             foreach (int pid in new[] { a, b, a, unknown })
@@ -101,6 +109,7 @@ namespace EvreTix.Tests
             string xml = site.Get("/API/TryList.aspx" + K);
             Assert.Equal(new[] { a, b }, Regex.Matches(xml, "<ID>(\\d+)</ID>").Select(m => int.Parse(m.Groups[1].Value)));
             Assert.Contains("<Proname>" + na + "</Proname>\n<Thumbnails>" + na + "-t.jpg</Thumbnails>\n<Clearimg>" + na + "-c.jpg</Clearimg>", xml.Replace("\r", ""));
+            Assert.Equal(nb + "-t.jpg", XDocument.Parse(xml).Root.Elements("newline").Last().Element("Thumbnails").Value);
             Assert.DoesNotContain("<ID>" + a + "</ID>", new Site().Get("/API/TryList.aspx" + K));
             Assert.Equal("key_error", site.Get("/API/TryList.aspx?apiKey=wrong&pid=" + a));
         }
@@ -111,11 +120,11 @@ namespace EvreTix.Tests
             Assert.Equal(Site.FlexKey, site.Get("/API/Trials.aspx?menu=getkey"));
             Assert.Equal("127.0.0.1", site.Get("/API/Trials.aspx?menu=GetDomain"));
 
-            string name = Site.Unique("p");
+            string name = Site.Unique("p & <b>");
             int node = Node(Site.Unique("n"), 0), pid = Product(name, node);
             string xml = site.Get("/API/Trials.aspx" + K + "&pid=" + pid);
             Assert.Contains("<Productinfo>", xml);
-            Assert.Contains("<Proname>" + name + "</Proname>", xml);
+            Assert.Equal(name, XDocument.Parse(xml).Root.Element("Proname").Value);
             Assert.Contains("<Brand>BrandX</Brand>", xml);
             Assert.Contains("<LinPrice>12.5</LinPrice>", xml);
             Assert.Contains("<Nodeid>" + node + "</Nodeid>", xml);

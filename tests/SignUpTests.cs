@@ -71,7 +71,9 @@ namespace EvreTix.Tests
         public void TakenOrMalformedMailAndWrongCodeAreRefused()
         {
             string taken = Site.Unique("t") + "@example.com";
-            Assert.Equal("succeed", Register(taken, ReadCode()));
+            string code = ReadCode();
+            Assert.Equal("succeed", Register(taken, code));
+            Assert.Equal("true|false", Register(Site.Unique("t") + "@example.com", code)); // a code serves once
             Assert.Equal("false|true", Register(taken, ReadCode()));
             Assert.Equal("error|true", Register("not-a-mail", ReadCode()));
             ReadCode();

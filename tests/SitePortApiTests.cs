@@ -60,11 +60,14 @@ namespace EvreTix.Tests
         [Fact]
         public void AnswerMethodsMarkTheEntry()
         {
-            int go = Entry(), child = Entry();
+            int go = Entry(), child = Entry(), other = Entry();
+            Pass(); // answers come from a registered site, ChildGO from the main site
             Call("ChildGO", $"<xml><return>False</return><lid>{go}</lid></xml>");
             Call("ChildAnsWer", $"<xml><return>True</return><lid>{child}</lid></xml>");
             Assert.Equal(new object[] { "False", 0, 0 }, new[] { Col("Lresult", go), Col("MainDone", go), Col("ChildDone", go) });
             Assert.Equal(new object[] { "True", 0, 1 }, new[] { Col("Lresult", child), Col("MainDone", child), Col("ChildDone", child) });
+            WithConfig(s => s.Replace("http://127.0.0.1:", "http://127.0.0.2:"), () => Call("ChildGO", $"<xml><return>False</return><lid>{other}</lid></xml>"));
+            Assert.Equal(DBNull.Value, Col("Lresult", other));
         }
 
         [Fact]
@@ -141,6 +144,7 @@ namespace EvreTix.Tests
             int id = (int)user["userid"];
             Assert.Equal($"<state>0</state><UserID>{id}</UserID>True", answer);
             Assert.Equal(0, user["status"]);
+            Assert.DoesNotContain("pass123", (string)user["remark"]);
             Assert.Equal("T" + name, Site.Db("select TrueName from ZL_UserBase where UserId=@p0", id));
             Assert.Equal("黑名单,默认分组", Site.Db("select string_agg(GroupName, ',' order by BlackGroup) from ZL_UserFriendGroup where UserID=@p0", id));
             string group = "select ID from ZL_UserFriendGroup where BlackGroup=2 and UserID=";

@@ -19,6 +19,14 @@ namespace EvreTix.BLL
         {
             return DBHelper.Get<M_SitePas>("select * from ZL_SitePas where S_ID=@p0", sid);
         }
+
+        /// <summary>
+        /// 地址是否为已登记的子站（SiteIP 可带端口）
+        /// </summary>
+        public bool IsSiteIP(string ip)
+        {
+            return DataConverter.CLng(DBHelper.Scalar("select count(*) from ZL_SitePas where SiteIP=@p0 or SiteIP like @p1", ip, ip + ":%")) > 0;
+        }
     }
 
     /// <summary>

@@ -49,6 +49,7 @@ namespace EvreTix.Components
     {
         public string FlexKey { get; set; }
         public string ServerApiUrl { get; set; }
+        public string SiteKey { get; set; }
         public string ServerType { get; set; }
         public bool RegPageStart { get; set; }
         public string SiteServer { get; set; }

@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using EvreTix.BLL;
 using EvreTix.Common;
+using EvreTix.Components;
 using EvreTix.Model;
 
 namespace EvreTix.SiteServer
@@ -200,7 +201,7 @@ namespace EvreTix.SiteServer
                 using (WebClient client = new WebClient())
                 {
                     client.Encoding = Encoding.UTF8;
-                    return client.UploadString(url, BaseClass.Encode(xml, "111"));
+                    return client.UploadString(url, BaseClass.Encode(xml, SiteConfig.SiteOption.SiteKey));
                 }
             }
             catch (WebException)

@@ -239,6 +239,7 @@ namespace EvreTix.WebSite.API
             try
             {
                 xmlr = new XmlTextReader(Request.InputStream);
+                xmlr.XmlResolver = null;
                 xmlr.WhitespaceHandling = WhitespaceHandling.None;
                 xmlr.MoveToContent();
                 string value = string.Empty;
@@ -311,7 +312,7 @@ namespace EvreTix.WebSite.API
 
         private void ProcessException(Exception ex)
         {
-            Throw(ex.ToString());
+            Throw("处理请求时出错");
         }
 
         private void logout()
