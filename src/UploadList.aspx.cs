@@ -4,6 +4,7 @@ using System.Linq;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
+using System.Security;
 using System.Text;
 using EvreTix.BLL;
 using EvreTix.Common;
@@ -64,7 +65,7 @@ public partial class API_UploadList : System.Web.UI.Page
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 Strb.AppendLine("<pic name=\"ps_" + i + "\">");
-                Strb.AppendLine("<url>" + dir + dt.Rows[i]["Name"] + "</url>");
+                Strb.AppendLine("<url>" + SecurityElement.Escape(dir + dt.Rows[i]["Name"]) + "</url>");
                 Strb.AppendLine("<width>100</width>");
                 Strb.AppendLine("<height>100</height>");
                 Strb.AppendLine("</pic>");
