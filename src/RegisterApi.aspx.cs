@@ -29,89 +29,85 @@ public partial class API_RegisterApi : System.Web.UI.Page
         string mail = BaseClass.CheckInjection(Request.QueryString["mail"]);
         DateTime regTime = EvreTix.Common.DataConverter.CDate(Request.QueryString["regTime"]);
 
-        EvreTix.Model.M_UserInfo userinfo = buser.GetUserIDByUserName(UserName);
-        if (userinfo.IsNull)
+        EvreTix.Model.M_UserInfo merchant = buser.GetUserIDByUserName(UserName);
+        if (merchant.IsNull)
         {
             this.Response.Write("您的用户名不存在");
             return;
         }
-        if (EvreTix.Common.StringHelper.ValidateMD5(userinfo.UserPwd, EvreTix.Common.StringHelper.MD5(Userhash)))
+        if (EvreTix.Common.StringHelper.ValidateMD5(merchant.UserPwd, EvreTix.Common.StringHelper.MD5(Userhash)))
         {
 
-            if (userinfo.Status != 0)
+            if (merchant.Status != 0)
             {
                 this.Response.Write("你的帐户未通过验证或被锁定，请与网站管理员联系");
                 return;
             }
-            M_UserInfo userinfo1 = buser.GetUserIDByUserName(username);
-            if ((userinfo1 != null) && userinfo1.UserID > 0)
+            M_UserInfo existingUser = buser.GetUserIDByUserName(username);
+            if ((existingUser != null) && existingUser.UserID > 0)
             {
                 this.Response.Write("帐号已存在");
                 return;
             }
 
             bool flag = false;
-            M_UserInfo userinfo2 = new M_UserInfo();
-            userinfo2.UserName = username;
+            M_UserInfo newUser = new M_UserInfo();
+            newUser.UserName = username;
             if (Type == 2)
             {
-                userinfo2.Email = username;
+                newUser.Email = username;
             }
             else
             {
-                userinfo2.Email = mail;
+                newUser.Email = mail;
             }
-           userinfo2.UserPwd = pass;
-           userinfo2.RegTime = regTime;
-           userinfo2.GroupID = 1;
-           userinfo2.LastLockTime = System.DateTime.Now;
-           userinfo2.LastLoginTimes = System.DateTime.Now;
-           userinfo2.Status = 0;
-           userinfo2.LastLockTime = System.DateTime.Now;
-           userinfo2.LastLoginTimes = System.DateTime.Now;
-           userinfo2.LastPwdChangeTime = System.DateTime.Now;
-           userinfo2.LoginTimes = 0;
-           userinfo2.Purse = 0.0;
-           userinfo2.UserExp = 0;
-           userinfo2.ConsumeExp = 0;
-           userinfo2.IsConfirm = 0;
-           userinfo2.VIP = 0;
-           userinfo2.UserPoint = (double)SiteConfig.UserConfig.PresentPoint;
+           newUser.UserPwd = pass;
+           newUser.RegTime = regTime;
+           newUser.GroupID = 1;
+           newUser.LastLockTime = System.DateTime.Now;
+           newUser.LastLoginTimes = System.DateTime.Now;
+           newUser.Status = 0;
+           newUser.LastPwdChangeTime = System.DateTime.Now;
+           newUser.LoginTimes = 0;
+           newUser.Purse = 0.0;
+           newUser.UserExp = 0;
+           newUser.ConsumeExp = 0;
+           newUser.IsConfirm = 0;
+           newUser.VIP = 0;
+           newUser.UserPoint = SiteConfig.UserConfig.PresentPoint;
             ApiAction action = new ApiAction();
             if (EvreTix.Common.DataConverter.CBool(action.data.config.DisCuzz))
             {
-                UserBll.AddDZUser(userinfo2, userinfo2.UserBase.UserSex);
+                UserBll.AddDZUser(newUser, newUser.UserBase.UserSex);
             }
 
             if (EvreTix.Common.DataConverter.CBool(action.data.config.Discuz))
             {
-                string strNum = ucApi.Func.uc_user_register(userinfo2.UserName, userinfo2.UserPwd, userinfo2.Email).ToString();
+                string strNum = ucApi.Func.uc_user_register(newUser.UserName, newUser.UserPwd, newUser.Email).ToString();
                 if (EvreTix.Common.DataConverter.CLng(strNum) > 0)
                 {
                     flag = true;
                 }
             }
-            int num = 0;
-            userinfo2.UserPwd = EvreTix.Common.StringHelper.MD5(userinfo2.UserPwd);
-            int num2 = this.buser.Add(userinfo2);
-            if (num2 > 0)
+            newUser.UserPwd = EvreTix.Common.StringHelper.MD5(newUser.UserPwd);
+            int userID = this.buser.Add(newUser);
+            if (userID > 0)
             {
                 flag = true;
             }
-            num = num2;
-            string str = "";
-            int num3 = 0;
+            string tableName = "";
+            int modelid = 0;
             string tcontentTemplate = "";
             DataTable tablePageList = this.ModelBusiness.GetListPage();
-            if ((tablePageList != null) && (tablePageList.Rows.Count > 0) && num > 0)
+            if ((tablePageList != null) && (tablePageList.Rows.Count > 0) && userID > 0)
             {
-                str = tablePageList.Rows[0]["TableName"].ToString();
-                if (str != "")
+                tableName = tablePageList.Rows[0]["TableName"].ToString();
+                if (tableName != "")
                 {
-                    DataTable dataSourceList = this.ModelFieldBusiness.SelectTableName("ZL_Model", "where TableName ='" + str + "'");
+                    DataTable dataSourceList = this.ModelFieldBusiness.SelectTableName("ZL_Model", "where TableName ='" + tableName + "'");
                     if (dataSourceList.Rows.Count > 0)
                     {
-                        num3 = EvreTix.Common.DataConverter.CLng(tablePageList.Rows[0]["ModelID"].ToString());
+                        modelid = EvreTix.Common.DataConverter.CLng(tablePageList.Rows[0]["ModelID"].ToString());
                         if (tablePageList.Rows[0]["ContentTemplate"] != null)
                         {
                             tcontentTemplate = tablePageList.Rows[0]["ContentTemplate"].ToString();
@@ -122,7 +118,6 @@ public partial class API_RegisterApi : System.Web.UI.Page
                         }
                     }
                 }
-                int modelid = num3;
                 DataSet modelFieldList = this.ModelFieldBusiness.GetModelFieldList(modelid);
                 DataTable fieldTypeList = modelFieldList.Tables[0];
                 DataTable dataSource = new DataTable();
@@ -133,60 +128,60 @@ public partial class API_RegisterApi : System.Web.UI.Page
                 {
                     if (dataRow["FieldType"].ToString() == "FileType")
                     {
-                        string[] strArray = dataRow["Content"].ToString().Split(new char[] { ',' });
-                        bool flag2 = EvreTix.Common.DataConverter.CBool(strArray[0].Split(new char[] { '=' })[1]);
-                        string strA = strArray[1].Split(new char[] { '=' })[1];
-                        if (flag2 && (strA != ""))
+                        string[] fileSettings = dataRow["Content"].ToString().Split(',');
+                        bool isFileSize = EvreTix.Common.DataConverter.CBool(fileSettings[0].Split('=')[1]);
+                        string fileSizeField = fileSettings[1].Split('=')[1];
+                        if (isFileSize && (fileSizeField != ""))
                         {
-                            DataRow row2 = dataSource.NewRow();
-                            row2[0] = strA;
-                            row2[1] = "FileSize";
-                            row2[2] = " ";
-                            dataSource.Rows.Add(row2);
+                            DataRow fileSizeRow = dataSource.NewRow();
+                            fileSizeRow[0] = fileSizeField;
+                            fileSizeRow[1] = "FileSize";
+                            fileSizeRow[2] = " ";
+                            dataSource.Rows.Add(fileSizeRow);
                         }
                     }
                     if (dataRow["FieldType"].ToString() == "MultiPicType")
                     {
-                        string[] strArray2 = dataRow["Content"].ToString().Split(new char[] { ',' });
-                        bool flag3 = EvreTix.Common.DataConverter.CBool(strArray2[0].Split(new char[] { '=' })[1]);
-                        string strB = strArray2[1].Split(new char[] { '=' })[1];
-                        if (flag3 && (strB != ""))
+                        string[] thumbSettings = dataRow["Content"].ToString().Split(',');
+                        bool isThumbPic = EvreTix.Common.DataConverter.CBool(thumbSettings[0].Split('=')[1]);
+                        string thumbField = thumbSettings[1].Split('=')[1];
+                        if (isThumbPic && (thumbField != ""))
                         {
-                            if ((this.Page.Request.Form["txt_" + strB] == null) || (this.Page.Request.Form["txt_" + strB] == ""))
+                            if ((this.Page.Request.Form["txt_" + thumbField] == null) || (this.Page.Request.Form["txt_" + thumbField] == ""))
                             {
                                 EvreTix.Common.function.WriteErrMsg(dataRow["FieldAlias"].ToString() + "的缩略图不能为空!");
                             }
-                            DataRow row3 = dataSource.NewRow();
-                            row3[0] = strB;
-                            row3[1] = "ThumbField";
-                            row3[2] = " ";
-                            dataSource.Rows.Add(row3);
+                            DataRow thumbRow = dataSource.NewRow();
+                            thumbRow[0] = thumbField;
+                            thumbRow[1] = "ThumbField";
+                            thumbRow[2] = " ";
+                            dataSource.Rows.Add(thumbRow);
                         }
                     }
-                    DataRow row4 = dataSource.NewRow();
-                    row4[0] = dataRow["FieldName"].ToString();
-                    string str7 = dataRow["FieldType"].ToString();
-                    row4[1] = str7;
-                    string str8 = "";
-                    if ((str7 == "TextType") || (str7 == "MultipleTextType") || (str7 == "MultipleHtmlType"))
+                    DataRow fieldRow = dataSource.NewRow();
+                    fieldRow[0] = dataRow["FieldName"].ToString();
+                    string fieldType = dataRow["FieldType"].ToString();
+                    fieldRow[1] = fieldType;
+                    string fieldValue = "";
+                    if ((fieldType == "TextType") || (fieldType == "MultipleTextType") || (fieldType == "MultipleHtmlType"))
                     {
-                        str8 = BaseClass.CheckInjection(this.SensitivityBusiness.ProcessSen(str8));
+                        fieldValue = BaseClass.CheckInjection(this.SensitivityBusiness.ProcessSen(fieldValue));
                     }
-                    row4[2] = str8;
-                    dataSource.Rows.Add(row4);
+                    fieldRow[2] = fieldValue;
+                    dataSource.Rows.Add(fieldRow);
                 }
                 {
-                    DataRow row = dataSource.NewRow();
-                    row[0] = "UserID";
-                    row[1] = "int";
-                    row[2] = num;
-                    dataSource.Rows.Add(row);
+                    DataRow userIDRow = dataSource.NewRow();
+                    userIDRow[0] = "UserID";
+                    userIDRow[1] = "int";
+                    userIDRow[2] = userID;
+                    dataSource.Rows.Add(userIDRow);
 
-                    DataRow row6 = dataSource.NewRow();
-                    row6[0] = "UserName";
-                    row6[1] = "TextType";
-                    row6[2] = userinfo2.UserName;
-                    dataSource.Rows.Add(row6);
+                    DataRow userNameRow = dataSource.NewRow();
+                    userNameRow[0] = "UserName";
+                    userNameRow[1] = "TextType";
+                    userNameRow[2] = newUser.UserName;
+                    dataSource.Rows.Add(userNameRow);
 
                     int styleid = 0;
                     DataTable tablepage1 = ModelFieldBusiness.SelectTableName("ZL_PageStyle", "where IsDefault=1");
@@ -194,19 +189,19 @@ public partial class API_RegisterApi : System.Web.UI.Page
                     {
                         styleid = EvreTix.Common.DataConverter.CLng(tablepage1.Rows[0]["PageNodeid"].ToString());
                     }
-                    DataRow row7 = dataSource.NewRow();
-                    row7[0] = "Styleid";
-                    row7[1] = "int";
-                    row7[2] = styleid;
-                    dataSource.Rows.Add(row7);
+                    DataRow styleRow = dataSource.NewRow();
+                    styleRow[0] = "Styleid";
+                    styleRow[1] = "int";
+                    styleRow[2] = styleid;
+                    dataSource.Rows.Add(styleRow);
 
                     M_CommonData tableCommondata = new M_CommonData();
                     tableCommondata.NodeID = 0;
                     tableCommondata.GeneralID = 0;
                     tableCommondata.ModelID = modelid;
-                    tableCommondata.TableName = str;
-                    tableCommondata.Title = userinfo2.UserName + "的黄页信息";
-                    tableCommondata.Inputer = userinfo2.UserName;
+                    tableCommondata.TableName = tableName;
+                    tableCommondata.Title = newUser.UserName + "的黄页信息";
+                    tableCommondata.Inputer = newUser.UserName;
                     tableCommondata.EliteLevel = 0;
                     tableCommondata.TagKey = "";
                     if (SiteConfig.SiteOption.RegPageStart)
@@ -242,8 +237,8 @@ public partial class API_RegisterApi : System.Web.UI.Page
                     tableuserpage.LOGO = "";
                     tableuserpage.PageInfo = "";
                     tableuserpage.PageTitle = "";
-                    tableuserpage.ParentPageID = userinfo.PageId;
-                    M_Page tableppageInfo = PageBusiness.GetSelectByGID(userinfo.PageId);
+                    tableuserpage.ParentPageID = merchant.PageId;
+                    M_Page tableppageInfo = PageBusiness.GetSelectByGID(merchant.PageId);
                     if (tableppageInfo == null || tableppageInfo.ID <= 0)
                     {
                         if (System.Web.HttpContext.Current.Request.Cookies["users"] != null && System.Web.HttpContext.Current.Request.Cookies["users"]["u"] != null && !string.IsNullOrEmpty(System.Web.HttpContext.Current.Request.Cookies["users"]["u"].ToString()))
@@ -258,18 +253,18 @@ public partial class API_RegisterApi : System.Web.UI.Page
                     tableuserpage.Status = 99;
                     tableuserpage.Style = styleid;
                     tableuserpage.NodeStyle = styleid;
-                    tableuserpage.TableName = str;
+                    tableuserpage.TableName = tableName;
                     tableuserpage.TopWords = "";
-                    tableuserpage.UserID = num;
-                    tableuserpage.UserName = userinfo2.UserName;
+                    tableuserpage.UserID = userID;
+                    tableuserpage.UserName = newUser.UserName;
                     int tretPageID = PageBusiness.GetInsert(tableuserpage);
-                    buser.UpdatePageId(num, tretPageID);
+                    buser.UpdatePageId(userID, tretPageID);
 
                     //会员用户 URL 重写
                     B_URLRewriter bll = new B_URLRewriter();
-                    if (SiteConfig.SiteOption.SiteServer == "1" && userinfo2.UserName.IndexOf("@") == -1 && userinfo2.UserName.IndexOf(".") == -1)
+                    if (SiteConfig.SiteOption.SiteServer == "1" && newUser.UserName.IndexOf("@") == -1 && newUser.UserName.IndexOf(".") == -1)
                     {
-                        bll.inserturl(userinfo2, tcontentID.ToString(), userinfo2.UserName);
+                        bll.inserturl(newUser, tcontentID.ToString(), newUser.UserName);
                     }
                 }
             }
@@ -277,10 +272,10 @@ public partial class API_RegisterApi : System.Web.UI.Page
             {
                 B_BBS_Users bll = new B_BBS_Users();
                 M_BBS_Users model = new M_BBS_Users();
-                model.UserName = userinfo2.UserName;
+                model.UserName = newUser.UserName;
                 model.UserMoney = 0;
-                model.UserEmail = userinfo2.Email;
-                model.UserPassword = userinfo2.UserPwd;
+                model.UserEmail = newUser.Email;
+                model.UserPassword = newUser.UserPwd;
                 model.UserRoleID = 4;
                 model.UserRegisterTime = DateTime.Now;
                 model.UserPostTime = DateTime.Now;
@@ -289,7 +284,7 @@ public partial class API_RegisterApi : System.Web.UI.Page
                 model.BankDate = DateTime.Now;
                 bll.GetInsert(model);
             }
-            if (flag && num > 0)
+            if (flag && userID > 0)
             {
                 this.Response.Write("添加成功");
 

@@ -105,7 +105,7 @@ namespace EvreTix.BLL
             return One("Email=@p0", mail);
         }
 
-        public bool IsExit(string name)
+        public bool IsExist(string name)
         {
             return !GetUserByName(name).IsNull;
         }

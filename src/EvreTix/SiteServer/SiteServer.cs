@@ -40,9 +40,13 @@ namespace EvreTix.SiteServer
         public static void Save(string table, object model, string key, int id)
         {
             if (DataConverter.CLng(DBHelper.Scalar("select count(*) from " + table + " where " + key + "=@p0", id)) > 0)
+            {
                 DBHelper.Update(table, model, key);
+            }
             else
+            {
                 DBHelper.Insert(table, model, key, true);
+            }
         }
     }
 
@@ -192,7 +196,7 @@ namespace EvreTix.SiteServer
     public class SiteHelper
     {
         /// <summary>
-        /// 以站群编码（密钥 111）POST 报文，返回对方的回答
+        /// 以站群编码（密钥为 Site.config 的 SiteKey）POST 报文，返回对方的回答
         /// </summary>
         public string Sendinfo(string url, string xml)
         {

@@ -1,9 +1,6 @@
 namespace EvreTix.ZLEnum
 {
-    /// <summary>
-    /// 发信结果：Succeed 与 ok 均为已发出
-    /// </summary>
-    public enum MailState { Succeed = 0, ok = 0, Failure = 1 }
+    public enum MailState { Succeed = 0, Failure = 1 }
 
     public enum UserStatus { Common = 0, WaitAdminConfirm = 2, WaitMailConfirm = 3, ReCheck_AdminAndMail = 4 }
 

@@ -127,7 +127,7 @@ namespace EvreTix.WebSite.API
                 return false;
             }
             string str3 = EvreTix.Common.StringHelper.MD5DZ(str + SysKey);
-            string str4 = str3.Substring(8, 0x10);
+            string str4 = str3.Substring(8, 16);
 
             if (str4 != str2)
             {
@@ -149,12 +149,12 @@ namespace EvreTix.WebSite.API
                 return false;
             }
             string str = EvreTix.Common.StringHelper.MD5A(rawString, Encoding.UTF8);
-            if (((0x20 == md5String.Length) && (str == md5String)) || ((0x10 == md5String.Length) && (str.Substring(8, 0x10) == md5String)))
+            if (((32 == md5String.Length) && (str == md5String)) || ((16 == md5String.Length) && (str.Substring(8, 16) == md5String)))
             {
                 return true;
             }
             string str2 = EvreTix.Common.StringHelper.MD5A(rawString, Request.ContentEncoding);
-            return (((0x20 == md5String.Length) && (str2 == md5String)) || ((0x10 == md5String.Length) && (str2.Substring(8, 0x10) == md5String)));
+            return (((32 == md5String.Length) && (str2 == md5String)) || ((16 == md5String.Length) && (str2.Substring(8, 16) == md5String)));
         }
 
         private bool CheckAppId()
@@ -439,7 +439,6 @@ namespace EvreTix.WebSite.API
                 user.GroupID = 0;
                 user.Email = EvreTix.Common.BaseClass.CheckInjection(RequestData["email"]);
                 user.CheckNum = EvreTix.Common.DataSecurity.RandomNum(10);
-                user.GroupID = 0;
                 user.LastLoginIP = EvreTix.Common.BaseClass.CheckInjection(RequestData["userip"]);
                 user.LastLockTime = DateTime.Now;
                 user.LastLoginTimes = DateTime.Now;
@@ -472,13 +471,7 @@ namespace EvreTix.WebSite.API
             int maxL = SiteConfig.UserConfig.UserNameMax;
             if ((EvreTix.Common.DataSecurity.Len(userName.Trim()) < 2) || (EvreTix.Common.DataSecurity.Len(userName.Trim()) > maxL))
             {
-                string[] messageParts = new string[5];
-                messageParts[0] = "会员名长度必须为";
-                messageParts[1] = maxL.ToString();
-                messageParts[2] = "个字符或汉字";
-                messageParts[3] = (DataConverter.CLng((maxL / 2))).ToString();
-                messageParts[4] = "个";
-                Throw(String.Concat(messageParts));
+                Throw("会员名长度必须为" + maxL + "个字符或汉字" + (maxL / 2) + "个");
                 return false;
             }
             string str = "!@#$%^&*()+=|\\/?<>,.:;'\"`[]{}";
@@ -506,7 +499,7 @@ namespace EvreTix.WebSite.API
                         return false;
                     }
                 }
-                if (bll.IsExit(userName))
+                if (bll.IsExist(userName))
                 {
                     Throw("用户名" + userName + "已存在");
                     return false;

@@ -1,27 +1,5 @@
-using EvreTix.API;
 using EvreTix.Common;
 using EvreTix.Model;
-
-namespace EvreTix.PdoApi
-{
-    /// <summary>
-    /// 论坛整合开关，读自 Config/pdo.config
-    /// </summary>
-    public class ApiAction
-    {
-        public ApiAction()
-        {
-            data = new ApiData { config = new ApiConfig("~/Config/pdo.config") };
-        }
-
-        public ApiData data { get; set; }
-    }
-
-    public class ApiData
-    {
-        public ApiConfig config { get; set; }
-    }
-}
 
 namespace EvreTix.DZNT
 {
