@@ -52,38 +52,37 @@ public partial class API_SitePortApi : System.Web.UI.Page
     ///<summary>
     /// 信息类型
     ///</summary>
-    private int InfoClass = new int();
+    private int InfoClass;
     ///<summary>
     /// 父栏目ID
     ///</summary>
-    private int FID = new int();
+    private int FID;
     ///<summary>
     /// 排序ID
     ///</summary>
-    private int orderid = new int();
+    private int orderid;
     ///<summary>
     /// 同步关系ID
     ///</summary>
-    private int SID = new int();
+    private int SID;
     ///<summary>
     /// 是标识符或节点ID
     ///</summary>
-    private int istype = new int();
+    private int istype;
     ///<summary>
     /// 组ID
     ///</summary>
-    private int GID = new int();
-    private int lid = new int();
-    private int nodeid = new int();
-    private int api_action = new int();
-    private int model = new int();
+    private int GID;
+    private int lid;
+    private int nodeid;
+    private int api_action;
+    private int model;
 
     #region 页面加载
     protected void Page_Load(object sender, EventArgs e)
     {
-        B_SiteInfoXMl bsxl = new B_SiteInfoXMl(); M_SiteInfoXMl ms = new M_SiteInfoXMl();
         bool isvalue = false;
-        string mema = "GET"; string reqtype = Request.HttpMethod;
+        string mema = "GET";
         string Method = Get("Method");
         Stream postStream = Request.InputStream;
         StreamReader reader = new StreamReader(postStream, System.Text.Encoding.UTF8);
@@ -304,7 +303,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                 SiteUser Su = new SiteUser();
                 break;
             #region 文章
-            case 1://文章
+            case (int)Site.SiteContent://文章
                 SiteContent ScC = new SiteContent();
                 if (ServerType =="Server")
                 {
@@ -336,7 +335,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 trustedGo.SID = 0;
                                 if (six.GetUpdate(trustedGo))
                                 {
-                                    if (!bui.isExist(1, FID))
+                                    if (!bui.isExist((int)ModelEnum.Content, FID))
                                     {
                                         M_UnionInfo un = new M_UnionInfo();
                                         un.GFID = FID;
@@ -368,7 +367,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 trustedGo.GID = GID;
                                 if (six.GetInsert(trustedGo) > 0)
                                 {
-                                    if (!bui.isExist(1, FID))
+                                    if (!bui.isExist((int)ModelEnum.Content, FID))
                                     {
                                         M_UnionInfo un = new M_UnionInfo();
                                         un.GFID = FID;
@@ -393,7 +392,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 //请求分页
                                 Response.Write("<xml>");
                                 string re = ScC.MainPleaseChild(pagesize,nodeid);
-                                Response.Write(re.ToString());
+                                Response.Write(re);
                                 Response.Write("</xml>");
                             }
                             break;
@@ -451,7 +450,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
             case (int)Site.SiteLabel://标签
                 SiteLabel Sl = new SiteLabel();
                 break;
-            case 4://模型递交
+            case (int)Site.SiteModel://模型递交
                 SiteModel Sm = new SiteModel();
                 if (ServerType == "Server")
                 {
@@ -619,7 +618,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 Response.Write("6");
                                 return true;
                             }
-                            if (!busers.IsExit(userinfos.UserName))
+                            if (!busers.IsExist(userinfos.UserName))
                             {
                                 if (SiteConfig.UserConfig.EmailCheckReg && SiteConfig.UserConfig.AdminCheckReg)
                                 {
@@ -677,7 +676,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                         mailInfo.ToAddress = mlist;
                                         mailInfo.MailBody = SiteConfig.UserConfig.EmailOfRegCheck.Replace("{$CheckNum}", userinfos.CheckNum).Replace("{$CheckUrl}", SiteConfig.SiteInfo.SiteUrl + "User/RegisterCheck.aspx?UserName=" + HttpUtility.UrlEncode(userinfos.UserName) + "&CheckNum=" + userinfos.CheckNum);
                                         mailInfo.Subject = SiteConfig.SiteInfo.SiteName + "网站会员注册验证码";
-                                        if (SendMail.Send(mailInfo) == MailState.ok)
+                                        if (SendMail.Send(mailInfo) == MailState.Succeed)
                                         {
                                             sendmail = "<state>3</state>";
                                         }
@@ -714,7 +713,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
                                 return true;
                             }
                             //遞送是用戶名則判斷是否存在該用戶名密碼決定登陸可能　：　用戶名登陸分文檢不分暗房，管理私用　０ 成功　２　待審核 　３　郵已經審核待服務器審核　４　ＴＯ　ＥＭＡＩＬ　５ 已存在 ６～１０客戶端操作
-                            if (busers.IsExit(Userss.InnerText))
+                            if (busers.IsExist(Userss.InnerText))
                             {
                                 Response.Write("5");
                                 return true;
@@ -815,7 +814,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
     /// 获取返回内容,暂时弃用
     /// </summary>
     /// <returns></returns>
-    private string RetrunContent()
+    private string ReturnContent()
     {
         string content = string.Empty;
         if (Post("SiteContent") != "")
@@ -846,7 +845,7 @@ public partial class API_SitePortApi : System.Web.UI.Page
         trustedGo.SID = SID;
         if (six.GetInsert(trustedGo) > 0)
         {
-            if (!bui.isExist(1, FID))
+            if (!bui.isExist((int)ModelEnum.Content, FID))
             {
                 M_UnionInfo un = new M_UnionInfo();
                 un.GFID = FID;
