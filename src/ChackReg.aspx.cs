@@ -122,9 +122,9 @@ public partial class API_ChackReg : System.Web.UI.Page
             {
                 if (dr["FieldType"].ToString() == "FileType")
                 {
-                    string[] dosurl = dr["Content"].ToString().Split(',');
-                    bool IsFileSize = DataConverter.CBool(dosurl[0].Split('=')[1]);
-                    string FileSizeField = dosurl[1].Split('=')[1];
+                    string[] contentParts = dr["Content"].ToString().Split(',');
+                    bool IsFileSize = DataConverter.CBool(contentParts[0].Split('=')[1]);
+                    string FileSizeField = contentParts[1].Split('=')[1];
                     if (IsFileSize && FileSizeField != "")
                     {
                         DataRow fridr = Newdt.NewRow();
@@ -136,9 +136,9 @@ public partial class API_ChackReg : System.Web.UI.Page
                 }
                 if (dr["FieldType"].ToString() == "MultiPicType")
                 {
-                    string[] dosurl = dr["Content"].ToString().Split(',');
-                    bool IsThumbPic = DataConverter.CBool(dosurl[0].Split('=')[1]);
-                    string ThumbField = dosurl[1].Split('=')[1];
+                    string[] contentParts = dr["Content"].ToString().Split(',');
+                    bool IsThumbPic = DataConverter.CBool(contentParts[0].Split('=')[1]);
+                    string ThumbField = contentParts[1].Split('=')[1];
                     if (IsThumbPic && ThumbField != "")
                     {
                         if (String.IsNullOrEmpty(Page.Request.Form["txt_" + ThumbField]))
@@ -237,7 +237,7 @@ public partial class API_ChackReg : System.Web.UI.Page
             //推广赠送
             if (SiteConfig.UserConfig.PromotionType != 0)
             {
-                M_UserInfo mSend = UserBll.GetUserByUserID(DataConverter.CLng(sendid));
+                M_UserInfo mSend = UserBll.GetUserByUserID(sendid);
                 if (mSend.UserID > 0)
                 {
                     switch (SiteConfig.UserConfig.PromotionType)

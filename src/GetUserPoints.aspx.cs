@@ -25,7 +25,7 @@ public partial class API_GetUserPoints : System.Web.UI.Page
             int userTotalPoint = 0;
             if (exp != null)
             {
-                userTotalPoint = DataConverter.CLng(exp["blogpoint"]) + DataConverter.CLng(exp["dizpoint"]);
+                userTotalPoint = exp["blogpoint"] + exp["dizpoint"];
             }
             Response.Write(userTotalPoint.ToString());
             return;

@@ -82,9 +82,9 @@ public partial class API_MobileApi : System.Web.UI.Page
                         Response.End();
                         return;
                     }
-                    string pagemethon = cmdArr[0].ToString();
-                    string gm_areaid = cmdArr[1].ToString();
-                    string gm_username = cmdArr[2].ToString();
+                    string pagemethon = cmdArr[0];
+                    string gm_areaid = cmdArr[1];
+                    string gm_username = cmdArr[2];
                     int areaID = DataConverter.CLng(gm_areaid);
 
                     B_GM_Pay b_gm_pay = new B_GM_Pay();
@@ -160,7 +160,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                                 M_GM_Pay ems2 = b_GM_Pay.GetPayBypmn(seq);
 
                                 int tempPoint = ems2.Points;
-                                if (DataConverter.CLng(tempPoint) >= PointMax)
+                                if (tempPoint >= PointMax)
                                 {
                                     B_GmSql gsBll = new B_GmSql();
                                     M_GmSql gs_model = new M_GmSql();
@@ -231,7 +231,6 @@ public partial class API_MobileApi : System.Web.UI.Page
                     }
                     else
                     {
-                        XmlDocument doc = new XmlDocument();
                         isOpen = this.GetSingleNode("isopen");
                         if (isOpen == "open")
                         {
@@ -279,7 +278,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                                     break;
                                 case "minute":
                                     Time2 = DateTime.Now.AddMinutes(Time1);
-                                    Value2 = (long)DateTime.Now.Subtract(lastTime).TotalMinutes; ;
+                                    Value2 = (long)DateTime.Now.Subtract(lastTime).TotalMinutes;
                                     break;
                                 case "sec":
                                     Time2 = DateTime.Now.AddSeconds(Time1);
@@ -292,7 +291,7 @@ public partial class API_MobileApi : System.Web.UI.Page
                         {
                             DataTable dtPay2 = b_GM_Pay.Select_Where("PayTime < '" + DateTime.Now.ToString() + "' and PayTime > '" + Time2.ToString() + "' and ishidden=0 and Status=1 and AreaID=" + areaID + " and GMID=" + GMID + "", "Money", "");
 
-                            double renwu = 0;
+                            double paidMoney = 0;
 
                             if (dtPay2 != null)
                             {
@@ -300,13 +299,13 @@ public partial class API_MobileApi : System.Web.UI.Page
                                 {
                                     for (int i = 0; i < dtPay2.Rows.Count; i++)
                                     {
-                                        renwu += (double)dtPay2.Rows[i]["Money"];
+                                        paidMoney += (double)dtPay2.Rows[i]["Money"];
                                     }
                                 }
                             }
 
                             double currentMoney = DataConverter.CDouble(money);
-                            if (currentMoney < renwu)
+                            if (currentMoney < paidMoney)
                             {
                                 DataTable dt = b_GM_Pay.Select_Where("ishidden=1 and Status=1 and AreaID=" + areaID + " and GMID=" + GMID + "", "*", "");
 

@@ -19,7 +19,7 @@ public partial class API_ShopUrl : System.Web.UI.Page
             return;
         }
         EvreTix.BLL.Security sec = new EvreTix.BLL.Security();
-        string sur = sec.EncryptQueryString(surl.ToString());
+        string sur = sec.EncryptQueryString(surl);
         string sus = "";
         if (bu.CheckLogin())
         {

@@ -14,7 +14,7 @@ public partial class API_ShowNodeList : System.Web.UI.Page
     {
         if (Request.QueryString["apiKey"] != null)
         {
-            string userkey = Request.QueryString["apiKey"].ToString();
+            string userkey = Request.QueryString["apiKey"];
             string flexkey = SiteConfig.SiteOption.FlexKey;
             if (userkey == flexkey)
             {

@@ -15,7 +15,7 @@ public partial class API_ShowTria : System.Web.UI.Page
     {
         if (Request.QueryString["apiKey"] != null)
         {
-            string userkey = BaseClass.CheckInjection(Request.QueryString["apiKey"].ToString());
+            string userkey = BaseClass.CheckInjection(Request.QueryString["apiKey"]);
             string flexkey = SiteConfig.SiteOption.FlexKey;
             if (userkey == flexkey)
             {
@@ -36,12 +36,12 @@ public partial class API_ShowTria : System.Web.UI.Page
                     int pagenum = DataConverter.CLng(Math.Floor(a));
                     if (b > 0) { pagenum++; }
                     int topn = (cp - 1) * pagesize;
-                    int startnum = cp * pagesize;
-                    if (startnum > allnum) { startnum = allnum; }
+                    int endnum = cp * pagesize;
+                    if (endnum > allnum) { endnum = allnum; }
                     if (topn > allnum) { topn = allnum; }
                     if (dt.Rows.Count > 0)
                     {
-                        for (int j = topn; j < startnum; j++)
+                        for (int j = topn; j < endnum; j++)
                         {
                             sb.AppendLine("<product>");
                             sb.AppendLine("<ID>" + dt.Rows[j]["ID"] + "</ID>");
@@ -67,7 +67,7 @@ public partial class API_ShowTria : System.Web.UI.Page
                     sb.AppendLine(topn.ToString());
                     sb.AppendLine("</topnum>");
                     sb.AppendLine("<nowpagenum>");
-                    sb.AppendLine(startnum.ToString());
+                    sb.AppendLine(endnum.ToString());
                     sb.AppendLine("</nowpagenum>");
                     sb.AppendLine("<pagenum>");
                     sb.AppendLine(pagenum.ToString());

@@ -130,7 +130,7 @@ public partial class API_Trials : System.Web.UI.Page
         }
         else if (Request.QueryString["apiKey"] != null)
         {
-            string key = Request.QueryString["apiKey"].ToString();
+            string key = Request.QueryString["apiKey"];
             string SeKey = SiteConfig.SiteOption.FlexKey;
             if (key == SeKey)
             {
@@ -145,8 +145,7 @@ public partial class API_Trials : System.Web.UI.Page
                         if (myPicCateg.Count > 0)
                         { 
                             PicTure_BLL myPicTureBLL = new PicTure_BLL();
-                            List<PicTure> myPicTure = new List<PicTure>();
-                            myPicTure = myPicTureBLL.GetPicTureList(myPicCateg[0].ID, null);
+                            List<PicTure> myPicTure = myPicTureBLL.GetPicTureList(myPicCateg[0].ID, null);
                             if (myPicTure.Count > 0)
                             {
                                 StringBuilder strXML = new StringBuilder();
@@ -175,7 +174,6 @@ public partial class API_Trials : System.Web.UI.Page
                             {
                                 BinaryReader binaryData = new BinaryReader(Request.InputStream);
                                 Response.ContentType = "application/x-download";
-                                Stream s = Request.InputStream;
                                 PicCateg_BLL myPicCategBLL = new PicCateg_BLL();
                                 B_User lmcom = new B_User();
                                 EvreTix.Model.M_UserInfo msql = lmcom.GetLogin();
@@ -189,7 +187,7 @@ public partial class API_Trials : System.Web.UI.Page
                                     myPicTure.PicCategID = myPicCateg[0].ID;
                                     myPicTure.PicUrl = NewFileName;
                                     myPicTure.PicUpTime = DateTime.Now;
-                                    myPicTure.PicSize = int.Parse(Request.InputStream.Length.ToString());
+                                    myPicTure.PicSize = Convert.ToInt32(Request.InputStream.Length);
                                     myPicTureBLL.Add(myPicTure);
                                     myPicCateg.Clear();
                                 }

@@ -19,7 +19,7 @@ public partial class API_TryList : System.Web.UI.Page
     {
         if (Request.QueryString["apiKey"] != null)
         {
-            string key = Request.QueryString["apiKey"].ToString();
+            string key = Request.QueryString["apiKey"];
             string SeKey = SiteConfig.SiteOption.FlexKey;
             if (key == SeKey)
             {

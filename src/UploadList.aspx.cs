@@ -16,7 +16,7 @@ public partial class API_UploadList : System.Web.UI.Page
     {
         if (Request.QueryString["apiKey"] != null && Request.QueryString["menu"] != null)
         {
-            string apiKey = Request.QueryString["apiKey"].ToString();
+            string apiKey = Request.QueryString["apiKey"];
             string flexkey = EvreTix.Components.SiteConfig.SiteOption.FlexKey;
             string dir = "/UploadFiles/FlashImgUpload/User/" + babll.GetLogin().UserName + "/small/";
 

@@ -53,14 +53,14 @@ public partial class API_Weiyi_data : System.Web.UI.Page
             M_Group mgroup = bgroup.GetByID(muser.GroupID);
             if (mgroup.GroupID > 0)
             {
-                model.ProfileMoney = DataConverter.CDouble(model.Commision) * mgroup.RebateRate;//会员返利现金
+                model.ProfileMoney = model.Commision * mgroup.RebateRate;//会员返利现金
                 if (mshop != null && mshop.id > 0)
                 {
                     model.ParentRebate = (model.Commision - model.ProfileMoney) * mshop.PageRebateRate;//上级返利金额
                     model.ParentPRebate = (model.Commision - model.ProfileMoney) * mshop.PrantPageRebate;//上上级返利金额
-                    if (DataConverter.CDouble(mshop.RebateRate) > 0 && mgroup.GroupID == 2)
+                    if (mshop.RebateRate > 0 && mgroup.GroupID == 2)
                     {
-                        model.ProfileMoney = DataConverter.CDouble(model.Commision) * DataConverter.CDouble(mshop.RebateRate);//会员返利
+                        model.ProfileMoney = model.Commision * mshop.RebateRate;//会员返利
                     }
                 }
             }
@@ -78,16 +78,16 @@ public partial class API_Weiyi_data : System.Web.UI.Page
             if (!paid && muser != null && muser.UserID > 0)
             {
                 buser.UpdateRebatesBalance(muser.UserID, muser.RebatesBalance + model.ProfileMoney);
-                M_Page mpage = bpage.GetSelect(Convert.ToInt32(muser.PageId));
+                M_Page mpage = bpage.GetSelect(muser.PageId);
                 if (mpage != null && mpage.ID > 0)
                 {
-                    M_UserInfo parentuser = buser.GetUserByUserID(DataConverter.CLng(mpage.UserID));
+                    M_UserInfo parentuser = buser.GetUserByUserID(mpage.UserID);
                     if (parentuser != null && parentuser.UserID > 0)
                     {
                         model.ParentUser = parentuser.UserID.ToString();
                         buser.UpdateSiteRebatesBalance(mpage.UserID, parentuser.SiteRebateBalance + model.ParentRebate);
                     }
-                    M_UserInfo pparentuser = buser.GetUserByUserID(DataConverter.CLng(mpage.ParentUserID));
+                    M_UserInfo pparentuser = buser.GetUserByUserID(mpage.ParentUserID);
                     if (pparentuser != null && pparentuser.UserID > 0)
                     {
                         model.ParentPUser = pparentuser.UserID.ToString();

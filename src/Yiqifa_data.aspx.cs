@@ -56,7 +56,7 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
             M_Group guser = bgroup.GetByID(usermodel.GroupID);
             if (guser.GroupID>0)
             {
-                rebate.ProfileMoney = DataConverter.CDouble(rebate.Commision) * guser.RebateRate;
+                rebate.ProfileMoney = rebate.Commision * guser.RebateRate;
                 if (shopmodel != null && shopmodel.id > 0)
                 {
                     //站长佣金
@@ -64,9 +64,9 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
                     //站长上级佣金
                     rebate.ParentPRebate = (rebate.Commision - rebate.ProfileMoney) * shopmodel.PrantPageRebate;
 
-                    if (DataConverter.CDouble(shopmodel.RebateRate)>0 && guser.GroupID==2)
+                    if (shopmodel.RebateRate>0 && guser.GroupID==2)
                     {
-                        rebate.ProfileMoney = DataConverter.CDouble(rebate.Commision) * DataConverter.CDouble(shopmodel.RebateRate);
+                        rebate.ProfileMoney = rebate.Commision * shopmodel.RebateRate;
                     }
                 }
             }
@@ -83,17 +83,17 @@ public partial class API_Yiqifa_data : System.Web.UI.Page
                 M_Page pagemodel = bpage.GetSelect(usermodel.PageId);
                 if (pagemodel != null && pagemodel.ID > 0)
                 {
-                    M_UserInfo pm=buser.GetUserByUserID(pagemodel.UserID);
-                    if (pm!=null&&pm.UserID>0)
+                    M_UserInfo parentuser=buser.GetUserByUserID(pagemodel.UserID);
+                    if (parentuser!=null&&parentuser.UserID>0)
                     {
-                        rebate.ParentUser = pm.UserID.ToString();
-                        buser.UpdateSiteRebatesBalance(pagemodel.UserID, pm.SiteRebateBalance + rebate.ParentRebate);
+                        rebate.ParentUser = parentuser.UserID.ToString();
+                        buser.UpdateSiteRebatesBalance(pagemodel.UserID, parentuser.SiteRebateBalance + rebate.ParentRebate);
                     }
-                    M_UserInfo mp = buser.GetUserByUserID(pagemodel.ParentUserID);
-                    if (mp!=null&&mp.UserID>0)
+                    M_UserInfo pparentuser = buser.GetUserByUserID(pagemodel.ParentUserID);
+                    if (pparentuser!=null&&pparentuser.UserID>0)
                     {
-                        rebate.ParentPUser = mp.UserID.ToString();
-                        buser.UpdateSiteRebatesBalance(pagemodel.ParentUserID, mp.SiteRebateBalance + rebate.ParentPRebate);
+                        rebate.ParentPUser = pparentuser.UserID.ToString();
+                        buser.UpdateSiteRebatesBalance(pagemodel.ParentUserID, pparentuser.SiteRebateBalance + rebate.ParentPRebate);
                     }
                 }
             }

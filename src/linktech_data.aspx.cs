@@ -53,9 +53,9 @@ public partial class API_linktech_data : System.Web.UI.Page
                     modelReOrder.ParentRebate = (modelReOrder.Commision - modelReOrder.ProfileMoney) * modelShop.PageRebateRate;
                     modelReOrder.ParentPRebate = (modelReOrder.Commision - modelReOrder.ProfileMoney) * modelShop.PrantPageRebate;
 
-                    if (DataConverter.CDouble(modelShop.RebateRate) > 0 && modelGroup.GroupID == 2)
+                    if (modelShop.RebateRate > 0 && modelGroup.GroupID == 2)
                     {
-                        modelReOrder.ProfileMoney = DataConverter.CDouble(modelReOrder.Commision) * DataConverter.CDouble(modelShop.RebateRate);
+                        modelReOrder.ProfileMoney = modelReOrder.Commision * modelShop.RebateRate;
                     }
                 }
                
