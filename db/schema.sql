@@ -1,5 +1,5 @@
 -- The site's database (PostgreSQL standing in for SQL Server): only the tables and columns the code uses,
--- and the rows that jobs need to start. Names are unquoted, so they match the code in any case.
+-- and the rows that the pages need to start. Names are unquoted, so they match the code in any case.
 SET client_min_messages = warning;
 
 -- members
